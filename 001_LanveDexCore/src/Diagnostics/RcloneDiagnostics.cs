@@ -1,0 +1,23 @@
+using LanveDex.Core.Rclone;
+
+namespace LanveDex.Core.Diagnostics;
+
+public static class RcloneDiagnostics
+{
+    public static async Task<(bool Ok, string Version)> TestAsync(string tenantDir, RcloneRunner rclone)
+    {
+        if (!RcloneInstaller.IsReady(tenantDir))
+            return (false, "rclone.exe not found — use Instalar rclone");
+
+        // A nonzero exit still counts as Ok whenever any output line exists, so Ok means "rclone
+        // answered" rather than "exit 0".
+        var (code, stdout, stderr) = await rclone.RunCliAsync(["version"]);
+        var text = stdout;
+        var firstLine = text.Split('\n').FirstOrDefault()?.Trim();
+        if (string.IsNullOrEmpty(firstLine))
+            firstLine = stderr.Trim();
+        if (code != 0 && string.IsNullOrEmpty(firstLine))
+            firstLine = $"exit {code}";
+        return (code == 0 || !string.IsNullOrEmpty(firstLine), firstLine ?? "?");
+    }
+}

@@ -2,6 +2,8 @@ namespace LanveDex.Core;
 
 public static class AgentVersion
 {
+    public static string Current => AgentConstants.Version;
+
     /// <summary>
     /// Compares major, minor and patch numerically, so "1.10.0" sorts after "1.9.0"; null or blank
     /// input counts as 0.0.0.

@@ -10,6 +10,6 @@ public sealed record AgentReleaseInfo(
     string Channel,
     string Version,
     string Filename,
-    string Url,
-    string Sha256,
+    string? Url,
+    string? Sha256,
     IReadOnlyList<AgentReleaseArtifact> Artifacts);

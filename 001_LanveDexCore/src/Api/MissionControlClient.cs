@@ -5,21 +5,6 @@ using LanveDex.Core.Sync;
 
 namespace LanveDex.Core.Api;
 
-public sealed record ProvisionResult(string TenantId, string ApiKey, bool Reissued);
-
-public sealed record HeartbeatResponse(IReadOnlyList<AgentCommand> Commands);
-
-public sealed record AgentCommand(int Id, string Type, JsonElement? Payload);
-
-/// <summary>Liberação de atualização no painel (canal beta).</summary>
-public sealed record AgentReleaseInfo(
-    string Channel,
-    string Version,
-    string Filename,
-    string? Url,
-    string? Sha256,
-    IReadOnlyList<AgentReleaseArtifact> Artifacts);
-
 public sealed class MissionControlClient : IDisposable
 {
     private readonly HttpClient _http;
@@ -94,10 +79,18 @@ public sealed class MissionControlClient : IDisposable
         return new ProvisionResult(tid, apiKey, reissued);
     }
 
+    /// <summary>False when Mission Control answers with an error or can't be reached.</summary>
     public async Task<bool> PingAsync(CancellationToken ct = default)
     {
-        var r = await _http.GetAsync("api/ping", ct);
-        return r.IsSuccessStatusCode;
+        try
+        {
+            var r = await _http.GetAsync("api/ping", ct);
+            return r.IsSuccessStatusCode;
+        }
+        catch (HttpRequestException)
+        {
+            return false;
+        }
     }
 
     public async Task<bool> VerifyAsync(CancellationToken ct = default)
@@ -152,8 +145,16 @@ public sealed class MissionControlClient : IDisposable
         // caller's token; the client's 30-second Timeout still applies and ends it first.
         using var longCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         longCts.CancelAfter(TimeSpan.FromMinutes(10));
-        var res = await _http.SendAsync(req, longCts.Token);
-        return res.IsSuccessStatusCode;
+        // Unreachable counts as not sent, so the caller keeps the report pending.
+        try
+        {
+            var res = await _http.SendAsync(req, longCts.Token);
+            return res.IsSuccessStatusCode;
+        }
+        catch (HttpRequestException)
+        {
+            return false;
+        }
     }
 
     public async Task PostCommandResultAsync(
@@ -185,8 +186,10 @@ public sealed class MissionControlClient : IDisposable
             data,
         };
 
-        // The response status is not checked, so progress updates never throw on a server error.
-        await _http.PostAsJsonAsync("api/sync-progress", body, ct);
+        // Neither the response status nor an unreachable server is reported, so progress updates
+        // never throw.
+        try { await _http.PostAsJsonAsync("api/sync-progress", body, ct); }
+        catch (HttpRequestException) { }
     }
 
     public async Task PostSyncProgressIdleAsync(string server, CancellationToken ct = default)
@@ -203,7 +206,8 @@ public sealed class MissionControlClient : IDisposable
             },
         };
 
-        await _http.PostAsJsonAsync("api/sync-progress", body, ct);
+        try { await _http.PostAsJsonAsync("api/sync-progress", body, ct); }
+        catch (HttpRequestException) { }
     }
 
     public async Task PostInventoryUpdateAsync(string server, object offsiteCompare, CancellationToken ct = default)

@@ -35,9 +35,9 @@ public static class NasConnectivity
         {
             await rclone.ConfigureNasRemoteAsync(config, ct);
             // The process id in the log name keeps concurrent agents from writing to the same
-            // file. appendLocalLog means a rerun in the same process adds to the existing log.
+            // file. quickProbe keeps this listing to few workers and short timeouts.
             var log = Path.Combine(FenvanorPaths.RcloneLogsDir(config.TenantDir), $"gui_nas_test_{Environment.ProcessId}.log");
-            var code = await rclone.RunAsync(["lsd", "FENVANOR_NAS:", "--max-depth", "1"], log, appendLocalLog: true, ct);
+            var code = await rclone.RunAsync(["lsd", "FENVANOR_NAS:", "--max-depth", "1"], log, quickProbe: true, ct);
             if (code != 0)
             {
                 // The reason comes from the rclone log, not from the exit code alone.

@@ -106,7 +106,7 @@ public static class AgentCommandHandler
             throw new InvalidOperationException("url ou artifacts em falta");
 
         log.Info($"Agent update v{ver}: {artifacts.Count} binario(s)");
-        var (ok, detail) = await AgentBinaryUpdater.ApplyArtifactsAsync(config.TenantDir, artifacts, log, silent: true, trayProcessId: null, relaunchTray: false, ct: ct);
+        var (ok, detail) = await AgentBinaryUpdater.ApplyArtifactsAsync(config.TenantDir, artifacts, log, restartService: true, waitForTrayProcessId: null, elevateForServiceControl: false, ct: ct);
         if (!ok)
             throw new InvalidOperationException(detail);
 

@@ -48,7 +48,7 @@ public static class AgentUpdateCoordinator
             trayProcessId = null;
         }
 
-        return await AgentBinaryUpdater.ApplyArtifactsAsync(tenantDir, artifacts, log, silent: true, trayProcessId, relaunchTray: !serviceOnly, ct: ct);
+        return await AgentBinaryUpdater.ApplyArtifactsAsync(tenantDir, artifacts, log, restartService: true, trayProcessId, elevateForServiceControl: !serviceOnly, ct: ct);
     }
 
     /// <summary>Heartbeat: verifica e aplica update so do executavel do servico (evita locks do tray).</summary>

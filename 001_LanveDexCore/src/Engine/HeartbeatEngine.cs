@@ -58,7 +58,7 @@ public sealed class HeartbeatEngine
                     await _rclone.ConfigureNasRemoteAsync(_config, ct);
                     var logDir = FenvanorPaths.RcloneLogsDir(_config.TenantDir);
                     var log = Path.Combine(logDir, $"nas_test_{Environment.ProcessId}.log");
-                    var code = await _rclone.RunAsync(["lsd", "FENVANOR_NAS:", "--max-depth", "1"], log, stats: true, ct: ct);
+                    var code = await _rclone.RunAsync(["lsd", "FENVANOR_NAS:", "--max-depth", "1"], log, quickProbe: true, ct: ct);
                     // Only an exit code of 0 from the listing counts as reachable; a good TCP
                     // connection alone does not.
                     nasOk = code == 0;
@@ -274,7 +274,7 @@ public sealed class HeartbeatEngine
             // One log name per process is reused for every pair and deleted after parsing, so each
             // pair's counts come only from its own dry-run.
             var log = Path.Combine(FenvanorPaths.RcloneLogsDir(_config.TenantDir), $"hb_plan_{Environment.ProcessId}.log");
-            var code = await _rclone.RunAsync(["sync", local, remote, "--dry-run"], log, stats: false, ct: ct);
+            var code = await _rclone.RunAsync(["sync", local, remote, "--dry-run"], log, quickProbe: false, ct: ct);
             var plan = RcloneLogParser.Parse(log);
             // Counts are summed across all enabled pairs and Distinct removes a path the log lists
             // twice; for example, 3 transfers on one pair and 2 on another give Transfer=5.

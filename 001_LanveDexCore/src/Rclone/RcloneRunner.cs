@@ -61,7 +61,7 @@ public sealed class RcloneRunner
         }
     }
 
-    public async Task<int> RunAsync(string[] commandArgs, string logFile, bool quickProbe, CancellationToken ct = default)
+    public async Task<int> RunAsync(string[] commandArgs, string logFile, bool quickProbe = false, CancellationToken ct = default)
     {
         return await RunInternalAsync(commandArgs, logFile, quickProbe, live: false, liveState: null, onUpdate: null, ct);
     }

@@ -5,13 +5,6 @@ using LanveDex.Core.Config;
 
 namespace LanveDex.Core.Sync;
 
-public interface ISyncProgressSink
-{
-    void OnProgress(LiveSyncState state);
-    Task FlushToMissionControlAsync(TenantConfig config, LiveSyncState state, CancellationToken ct = default);
-    Task ClearMissionControlAsync(TenantConfig config, CancellationToken ct = default);
-}
-
 /// <summary>
 /// Forwards each call to every sink in order; an exception from one sink stops the rest.
 /// </summary>

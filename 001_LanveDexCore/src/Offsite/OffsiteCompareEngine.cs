@@ -133,8 +133,8 @@ public sealed class OffsiteCompareEngine
     }
 
     /// <summary>
-    /// Makes keys relative to root: "Daily/x/y.bak" becomes "x/y.bak", top-level files are kept as
-    /// they are, the root entry and other subtrees are dropped.
+    /// Makes keys relative to root: "Daily/x/y.bak" becomes "x/y.bak", keys of a listing that is
+    /// already relative to the root are kept as they are, and the root entry is dropped.
     /// </summary>
     private static Dictionary<string, long> FilterByRoot(Dictionary<string, long> files, string root)
     {
@@ -146,7 +146,7 @@ public sealed class OffsiteCompareEngine
             if (key.Equals(root, StringComparison.OrdinalIgnoreCase)) continue;
             if (key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 filtered[key[prefix.Length..]] = kv.Value;
-            else if (!key.Contains('/'))
+            else
                 filtered[key] = kv.Value;
         }
         return filtered;

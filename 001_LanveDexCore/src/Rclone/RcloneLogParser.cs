@@ -49,17 +49,19 @@ public static class RcloneLogParser
                 if (level is "error" or "critical" or "fatal")
                     plan.Errors.Add($"{obj} : {msg}");
 
-                // A dry-run match goes to ToTransfer and a real copy to Copied, so the same
-                // message text covers both modes.
+                // A dry-run match ("Skipped copy as --dry-run is set") goes to ToTransfer and a
+                // real copy ("Copied (new)", "Copied (replaced existing)") to Copied.
                 if (msg.Contains("Need to transfer", StringComparison.OrdinalIgnoreCase) ||
-                    msg.Contains("Copied (new)", StringComparison.OrdinalIgnoreCase))
+                    msg.Contains("Skipped copy as --dry-run", StringComparison.OrdinalIgnoreCase) ||
+                    msg.Contains("Copied (", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (msg.Contains("dry run", StringComparison.OrdinalIgnoreCase))
+                    if (msg.Contains("dry run", StringComparison.OrdinalIgnoreCase) || msg.Contains("--dry-run", StringComparison.OrdinalIgnoreCase))
                         plan.ToTransfer.Add(obj);
                     else
                         plan.Copied.Add(obj);
                 }
-                else if (msg.Contains("Deleted (dry run)", StringComparison.OrdinalIgnoreCase))
+                else if (msg.Contains("Deleted (dry run)", StringComparison.OrdinalIgnoreCase) ||
+                         msg.Contains("Skipped delete as --dry-run", StringComparison.OrdinalIgnoreCase))
                     plan.ToDelete.Add(obj);
                 else if (msg.Contains("Deleted", StringComparison.OrdinalIgnoreCase) &&
                          !msg.Contains("dry run", StringComparison.OrdinalIgnoreCase))

@@ -20,7 +20,7 @@ public static class PairDryRunTest
 
         var remote = "FENVANOR_NAS:" + pair.Remote.TrimStart('/');
         var code = await rclone.RunAsync([
-            "copy", pair.Local, remote, "--dry-run"
+            "copy", pair.Local.TrimEnd('\\'), remote, "--dry-run"
         ], log, quickProbe: false, ct);
 
         var plan = RcloneLogParser.Parse(log);

@@ -79,8 +79,8 @@ public static class RcloneLogParser
     }
 
     /// <summary>
-    /// Gives up to three distinct object errors, otherwise the newest error message among the last
-    /// 80 lines, otherwise null.
+    /// Gives up to three distinct object errors, otherwise the newest error message (or rclone's
+    /// plain-text fatal error) among the last 80 lines, otherwise null.
     /// </summary>
     public static string? FirstError(string logFile)
     {
@@ -94,6 +94,9 @@ public static class RcloneLogParser
         // Reverse reads the whole file into memory before taking the last 80 lines.
         foreach (var line in File.ReadLines(logFile).Reverse().Take(80))
         {
+            // rclone prints a fatal error ("Failed to create file system ... 530 ...") as plain text.
+            if (!line.StartsWith('{') && line.Contains("Failed to", StringComparison.Ordinal))
+                return line;
             if (!line.StartsWith('{'))
                 continue;
             try

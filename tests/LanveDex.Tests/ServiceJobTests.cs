@@ -1,0 +1,107 @@
+using System.Diagnostics;
+using System.Text.Json;
+using LanveDex.Core;
+using LanveDex.Tests.Support;
+
+namespace LanveDex.Tests;
+
+/// <summary>LanveDex.Service's modes run as processes against the NAS, rclone and the dashboard.</summary>
+public class ServiceJobTests
+{
+    [Fact]
+    public async Task Heartbeat_syncs_pending_files_and_reports_health_with_plan_and_images()
+    {
+        using var site = await TestSite.StartAsync();
+        site.WriteLocal("docs/report.xlsx");
+        site.WriteLocal("images/server.pbd", 8192);
+
+        var (code, output) = await site.RunServiceAsync("heartbeat");
+
+        Assert.True(code == 0, output);
+        Assert.True(File.Exists(site.NasPath("docs/report.xlsx")));
+        Assert.True(File.Exists(site.NasPath("images/server.pbd")));
+        var health = Assert.Single(site.Received("heartbeats")).GetProperty("health");
+        Assert.True(health.GetProperty("nas_reachable").GetBoolean());
+        Assert.True(health.GetProperty("cloud_reachable").GetBoolean());
+        Assert.Equal(2, health.GetProperty("sync_plan").GetProperty("transfer").GetInt32());
+        Assert.Contains(health.GetProperty("easeus_jobs").EnumerateArray(), j => j.GetProperty("last_image").GetString() == "server.pbd");
+    }
+
+    [Fact]
+    public async Task Sync_reports_transfers_and_state_then_plans_nothing_on_a_second_run()
+    {
+        using var site = await TestSite.StartAsync();
+        site.WriteLocal("a.bak");
+        site.WriteLocal("sub/b.bak");
+
+        Assert.Equal(0, (await site.RunServiceAsync("sync")).Code);
+        Assert.Equal(0, (await site.RunServiceAsync("sync")).Code);
+
+        var reports = site.Received("sync_reports");
+        Assert.Equal(2, reports.Count);
+        Assert.Equal("Success", reports[0].GetProperty("status").GetString());
+        Assert.Equal(2, reports[0].GetProperty("sync_summary").GetProperty("transferred").GetInt32());
+        Assert.Equal(0, reports[1].GetProperty("sync_summary").GetProperty("transferred").GetInt32());
+        using var state = JsonDocument.Parse(File.ReadAllText(FenvanorPaths.LocalSyncState(site.TenantDir)));
+        Assert.Equal("Success", state.RootElement.GetProperty("status").GetString());
+        Assert.True(File.Exists(site.NasPath("sub/b.bak")));
+    }
+
+    [Fact]
+    public async Task Without_the_dashboard_sync_backs_up_and_keeps_the_report_which_the_next_heartbeat_sends()
+    {
+        using var site = await TestSite.StartAsync();
+        site.WriteLocal("offline.bak");
+        var down = TestSite.UnreachableApiBase();
+
+        var (syncCode, syncOutput) = await site.RunServiceAsync("sync", down);
+        var (diagCode, diagOutput) = await site.RunServiceAsync("diag", down);
+
+        Assert.True(syncCode == 0, syncOutput);
+        Assert.True(File.Exists(site.NasPath("offline.bak")));
+        Assert.True(File.Exists(FenvanorPaths.LocalSyncState(site.TenantDir)));
+        var pending = FenvanorPaths.PendingSyncReport(site.TenantDir);
+        Assert.True(File.Exists(pending));
+        Assert.Equal(0, diagCode);
+        Assert.Contains("[FAIL] Mission Control: Unreachable", diagOutput);
+
+        Assert.Equal(0, (await site.RunServiceAsync("heartbeat")).Code);
+        Assert.False(File.Exists(pending));
+        var report = Assert.Single(site.Received("sync_reports"));
+        Assert.False(report.GetProperty("health").GetProperty("cloud_reachable").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Diag_writes_its_report_with_NAS_and_dashboard_rows()
+    {
+        using var site = await TestSite.StartAsync();
+
+        var (code, output) = await site.RunServiceAsync("diag");
+
+        Assert.True(code == 0, output);
+        var report = File.ReadAllText(Path.Combine(site.TenantDir, "Logs", "LanveDex-diag-console.txt"));
+        Assert.Contains("[OK] NAS FTP (rclone): NAS OK", report);
+        Assert.Contains("[OK] Mission Control: OK", report);
+        Assert.Contains("Done.", report);
+    }
+
+    [Fact]
+    public async Task Service_mode_sends_a_heartbeat_after_start()
+    {
+        using var site = await TestSite.StartAsync();
+        using var proc = Process.Start(site.ServiceStartInfo(null))!;
+        _ = proc.StandardOutput.ReadToEndAsync();
+        _ = proc.StandardError.ReadToEndAsync();
+        try
+        {
+            for (var deadline = DateTime.UtcNow.AddMinutes(2); site.Received("heartbeats").Count == 0; await Task.Delay(250))
+                Assert.True(DateTime.UtcNow < deadline && !proc.HasExited, "no heartbeat from the service");
+        }
+        finally
+        {
+            proc.Kill(entireProcessTree: true);
+        }
+
+        Assert.Equal(TestSite.Tenant, site.Received("heartbeats")[0].GetProperty("server").GetString());
+    }
+}

@@ -31,6 +31,7 @@ public class CommandTests
         var trayExe = TestSite.WriteFile(release, "LanveDex.Tray.exe", 5000);
         var sha = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(trayExe))).ToLowerInvariant();
 
+        site.Queue("update_agent", new { url = $"{site.ApiBase}/releases/beta/LanveDex.Tray.exe", sha256 = new string('0', 64), version = "9.0.0", filename = "LanveDex.Tray.exe" });
         site.Queue("update_agent", new { url = $"{site.ApiBase}/releases/beta/LanveDex.Tray.exe", sha256 = sha, version = "9.0.0", filename = "LanveDex.Tray.exe" });
         site.Queue("compare_offsite", new { onsite_root = "Backups/Daily", path = "RSyncDaily", host = "127.0.0.1", user = "offsite", password = "rsync-pass", port = rsyncPort, protocol = "rsync" });
         site.Queue("compare_offsite", new { onsite_root = "Backups/Daily", path = "RSyncDaily", host = "127.0.0.1", user = "offftp", password = "ftp-pass", port = ftpPort, protocol = "ftp" });
@@ -43,7 +44,10 @@ public class CommandTests
 
         Assert.True(code == 0, output);
         var results = site.Received("command_results");
-        Assert.Equal(7, results.Count);
+        Assert.Equal(8, results.Count);
+        Assert.False(results[0].GetProperty("ok").GetBoolean());
+        Assert.Contains("SHA256 invalido", results[0].GetProperty("result").GetProperty("detail").GetString());
+        results.RemoveAt(0);
         JsonElement Result(int i) => results[i].GetProperty("result");
 
         Assert.True(results[0].GetProperty("ok").GetBoolean(), Result(0).ToString());

@@ -1,4 +1,5 @@
 using LanveDex.Core.State;
+using LanveDex.Tests.Support;
 
 namespace LanveDex.Tests;
 
@@ -25,5 +26,19 @@ public class RunLockTests
         {
             Directory.Delete(dir, recursive: true);
         }
+    }
+
+    [Fact]
+    public async Task A_sync_in_another_process_is_skipped_while_the_lock_is_held()
+    {
+        using var site = await TestSite.StartAsync();
+        site.WriteLocal("a.bak");
+
+        using (RunLock.TryAcquire(site.TenantDir, "tray"))
+            Assert.Equal(2, (await site.RunServiceAsync("sync")).Code);
+
+        Assert.Empty(site.Received("sync_reports"));
+        Assert.Equal(0, (await site.RunServiceAsync("sync")).Code);
+        Assert.True(File.Exists(site.NasPath("a.bak")));
     }
 }

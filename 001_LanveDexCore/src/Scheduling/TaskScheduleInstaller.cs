@@ -67,7 +67,7 @@ public static class TaskScheduleInstaller
 
     private static void CreateTask(string name, string exePath, string mode, string[] when, string user, string? password, bool loggedOnOnly)
     {
-        List<string> args = ["/Create", "/F", "/TN", name, "/TR", $"\"{exePath}\" {mode}", .. when, "/RU", user, "/RL", "HIGHEST"];
+        List<string> args = ["/Create", "/F", "/TN", name, "/TR", $"\"{exePath}\" {mode}", .. when, "/RU", user];
         if (loggedOnOnly)
             args.Add("/IT");
         else

@@ -21,7 +21,7 @@ public sealed class SyncProtectionSettings
 
     public static SyncProtectionSettings Parse(IReadOnlyDictionary<string, string?> fields)
     {
-        var deletes = fields.GetValueOrDefault("SyncDeletes")?.Trim();
+        var deletes = fields.GetValueOrDefault("SyncDeletes")?.Trim().ToLowerInvariant();
         return new SyncProtectionSettings
         {
             AllowDeletes = deletes is not ("0" or "false" or "no"),

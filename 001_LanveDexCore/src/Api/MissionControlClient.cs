@@ -186,10 +186,7 @@ public sealed class MissionControlClient : IDisposable
             data,
         };
 
-        // Neither the response status nor an unreachable server is reported, so progress updates
-        // never throw.
-        try { await _http.PostAsJsonAsync("api/sync-progress", body, ct); }
-        catch (HttpRequestException) { }
+        await PostProgressQuietlyAsync(body, ct);
     }
 
     public async Task PostSyncProgressIdleAsync(string server, CancellationToken ct = default)
@@ -206,6 +203,15 @@ public sealed class MissionControlClient : IDisposable
             },
         };
 
+        await PostProgressQuietlyAsync(body, ct);
+    }
+
+    /// <summary>
+    /// Neither the response status nor an unreachable server is reported, so progress updates never
+    /// throw.
+    /// </summary>
+    private async Task PostProgressQuietlyAsync(object body, CancellationToken ct)
+    {
         try { await _http.PostAsJsonAsync("api/sync-progress", body, ct); }
         catch (HttpRequestException) { }
     }

@@ -13,7 +13,7 @@ public static class FtpCredentialRepair
     public static bool TryMigrateForService(string tenantDir, FileAgentLogger? log)
     {
         var config = IniConfigLoader.Load(tenantDir);
-        if (config.PasswordProtected?.Trim().StartsWith("01000000", StringComparison.OrdinalIgnoreCase) != true)
+        if (!FtpPassword.IsSecureStringForm(config.PasswordProtected))
             return false;
 
         var (plain, ok, _) = FtpPassword.TryGetPlain(config);

@@ -19,7 +19,7 @@ public static class FtpPassword
 
         try
         {
-            if (raw.StartsWith("01000000", StringComparison.OrdinalIgnoreCase))
+            if (IsSecureStringForm(raw))
                 return (Encoding.Unicode.GetString(ProtectedData.Unprotect(Convert.FromHexString(raw), null, DataProtectionScope.CurrentUser)), true, null);
 
             var blob = TryFromBase64(raw);
@@ -33,6 +33,10 @@ public static class FtpPassword
 
         return (raw, true, null);
     }
+
+    /// <summary>The FenvanorSync SecureString form: only the Windows user who wrote it can read it.</summary>
+    public static bool IsSecureStringForm(string? stored) =>
+        stored?.Trim().StartsWith("01000000", StringComparison.OrdinalIgnoreCase) == true;
 
     public static string? GetPlain(TenantConfig config) => TryGetPlain(config).Plain;
 

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using LanveDex.Core;
+using LanveDex.Core.Config;
 using LanveDex.Tests.Support;
 
 namespace LanveDex.Tests;
@@ -32,7 +33,7 @@ public class ServiceJobTests
     {
         using var site = await TestSite.StartAsync();
         site.WriteLocal("a.bak");
-        site.WriteLocal("sub/b.bak");
+        site.WriteLocal("sub/b.bak", 1023);
 
         Assert.Equal(0, (await site.RunServiceAsync("sync")).Code);
         Assert.Equal(0, (await site.RunServiceAsync("sync")).Code);
@@ -65,10 +66,37 @@ public class ServiceJobTests
         Assert.Equal(0, diagCode);
         Assert.Contains("[FAIL] Mission Control: Unreachable", diagOutput);
 
+        var (downCode, downOutput) = await site.RunServiceAsync("heartbeat", down);
+        Assert.True(downCode == 0, downOutput);
+        Assert.True(File.Exists(pending));
+        Assert.Contains("Heartbeat nao enviado", File.ReadAllText(site.LogPath));
+
         Assert.Equal(0, (await site.RunServiceAsync("heartbeat")).Code);
         Assert.False(File.Exists(pending));
         var report = Assert.Single(site.Received("sync_reports"));
         Assert.False(report.GetProperty("health").GetProperty("cloud_reachable").GetBoolean());
+    }
+
+    [Fact]
+    public async Task A_refused_API_key_still_backs_up_keeps_the_report_and_diag_prints_every_row()
+    {
+        using var site = await TestSite.StartAsync();
+        site.WriteLocal("refused.bak");
+        var ini = Path.Combine(site.TenantDir, "File.ini");
+        File.WriteAllLines(ini, File.ReadAllLines(ini).Select(l => l.StartsWith("API_Key=") ? "API_Key=chave-errada" : l));
+
+        var (syncCode, syncOutput) = await site.RunServiceAsync("sync");
+        var (diagCode, diagOutput) = await site.RunServiceAsync("diag");
+        var (hbCode, hbOutput) = await site.RunServiceAsync("heartbeat");
+
+        Assert.True(syncCode == 0, syncOutput);
+        Assert.True(File.Exists(site.NasPath("refused.bak")));
+        Assert.True(File.Exists(FenvanorPaths.PendingSyncReport(site.TenantDir)));
+        Assert.True(diagCode == 0, diagOutput);
+        Assert.Contains("[OK] NAS FTP (rclone): NAS OK", diagOutput);
+        Assert.Contains("[FAIL] Mission Control: Unreachable", diagOutput);
+        Assert.Contains("Done.", diagOutput);
+        Assert.True(hbCode == 0, hbOutput);
     }
 
     [Fact]
@@ -86,9 +114,11 @@ public class ServiceJobTests
     }
 
     [Fact]
-    public async Task Service_mode_sends_a_heartbeat_after_start()
+    public async Task Service_mode_sends_a_heartbeat_after_start_and_the_daily_sync_once_SyncAt_has_passed()
     {
         using var site = await TestSite.StartAsync();
+        IniConfigStore.SaveSchedule(site.TenantDir, 1, "00:00");
+        var marker = FenvanorPaths.LastDailySyncMarker(site.TenantDir);
         using var proc = Process.Start(site.ServiceStartInfo(null))!;
         _ = proc.StandardOutput.ReadToEndAsync();
         _ = proc.StandardError.ReadToEndAsync();
@@ -96,6 +126,9 @@ public class ServiceJobTests
         {
             for (var deadline = DateTime.UtcNow.AddMinutes(2); site.Received("heartbeats").Count == 0; await Task.Delay(250))
                 Assert.True(DateTime.UtcNow < deadline && !proc.HasExited, "no heartbeat from the service");
+            // The first one-minute tick runs the day's sync, SyncAt being past.
+            for (var deadline = DateTime.UtcNow.AddMinutes(3); !File.Exists(marker); await Task.Delay(500))
+                Assert.True(DateTime.UtcNow < deadline && !proc.HasExited, "no daily sync from the service");
         }
         finally
         {
@@ -103,5 +136,30 @@ public class ServiceJobTests
         }
 
         Assert.Equal(TestSite.Tenant, site.Received("heartbeats")[0].GetProperty("server").GetString());
+        Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), File.ReadAllText(marker));
     }
+
+    [Fact]
+    public async Task Service_mode_without_the_dashboard_keeps_running_after_its_first_heartbeat()
+    {
+        using var site = await TestSite.StartAsync();
+        using var proc = Process.Start(site.ServiceStartInfo(null, TestSite.UnreachableApiBase()))!;
+        _ = proc.StandardOutput.ReadToEndAsync();
+        _ = proc.StandardError.ReadToEndAsync();
+        try
+        {
+            for (var deadline = DateTime.UtcNow.AddMinutes(2); !ReadLog(site).Contains("Heartbeat nao enviado"); await Task.Delay(250))
+                Assert.True(DateTime.UtcNow < deadline && !proc.HasExited, "no heartbeat attempt from the service");
+            // The update check that follows fails as quietly; the loop then waits for its tick.
+            await Task.Delay(TimeSpan.FromSeconds(5));
+            Assert.False(proc.HasExited, ReadLog(site));
+        }
+        finally
+        {
+            proc.Kill(entireProcessTree: true);
+        }
+    }
+
+    private static string ReadLog(TestSite site) =>
+        File.Exists(site.LogPath) ? File.ReadAllText(site.LogPath) : "";
 }

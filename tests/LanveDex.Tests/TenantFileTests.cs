@@ -71,9 +71,13 @@ public class TenantFileTests : IDisposable
         Assert.Contains("HeartbeatHours=24", File.ReadAllLines(FileIni));
         Assert.Contains("SyncAt=07:05", File.ReadAllLines(FileIni));
 
-        IniConfigStore.SaveSchedule(_dir, 0, "nonsense");
+        Assert.Throws<FormatException>(() => IniConfigStore.SaveSchedule(_dir, 1, "14h30"));
+        Assert.Contains("SyncAt=07:05", File.ReadAllLines(FileIni));
+
+        // A File.ini value the service loads falls back to 23:59 instead.
+        File.WriteAllLines(FileIni, File.ReadAllLines(FileIni).Select(l => l.StartsWith("SyncAt=") ? "SyncAt=25:00" : l));
         var schedule = AgentScheduleSettings.FromTenant(IniConfigLoader.Load(_dir));
-        Assert.Equal((1, "23:59"), (schedule.HeartbeatHours, schedule.SyncAtDisplay));
+        Assert.Equal((24, "23:59"), (schedule.HeartbeatHours, schedule.SyncAtDisplay));
     }
 
     [Fact]
@@ -90,6 +94,11 @@ public class TenantFileTests : IDisposable
         var pairs = IniConfigLoader.Load(_dir).Pairs.Select(p => (p.Enabled, p.Local, p.Remote));
         Assert.Equal([(true, "/srv/a\\", "/Backups/a/"), (false, "/srv/b\\", "/Backups/b/")], pairs);
         Assert.Contains("Origem=/srv/a\\", File.ReadAllLines(FileIni));
+
+        // Remote and Enabled keys go with the Local key of their number, whichever are missing.
+        File.WriteAllLines(Path.Combine(_dir, "folders.ini"), ["Local1=/srv/a", "Remote1=/A/", "Local2=/srv/b", "Remote2=/B/", "Enabled2=0"]);
+        pairs = IniConfigLoader.Load(_dir).Pairs.Select(p => (p.Enabled, p.Local, p.Remote));
+        Assert.Equal([(true, "/srv/a\\", "/A/"), (false, "/srv/b\\", "/B/")], pairs);
     }
 
     [Fact]

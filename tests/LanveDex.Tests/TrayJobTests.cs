@@ -25,13 +25,13 @@ public class TrayJobTests
         var rclone = site.Rclone();
 
         var dryRun = await PairDryRunTest.RunAsync(cfg, cfg.Pairs[0], rclone);
-        await FtpRemoteBrowser.CreateDirectoryAsync(cfg, rclone, RemotePathHelper.JoinRemote("/Backups/", "Novo"));
+        await FtpRemoteBrowser.CreateDirectoryAsync(cfg, rclone, RemotePathHelper.JoinRemote("/Backups/", "Copias Diarias"));
         var dirs = await FtpRemoteBrowser.ListDirectoriesAsync(cfg, rclone, "/Backups/");
 
         Assert.True(dryRun.Ok, dryRun.Errors);
         Assert.Equal(2, dryRun.Transfer);
-        Assert.Equal(["Novo"], dirs);
-        Assert.True(Directory.Exists(site.NasPath("Novo")));
+        Assert.Equal(["Copias Diarias"], dirs);
+        Assert.True(Directory.Exists(site.NasPath("Copias Diarias")));
     }
 
     [Fact]
@@ -43,13 +43,16 @@ public class TrayJobTests
         var wrongPass = new TenantConfig
         {
             TenantDir = cfg.TenantDir, NasIp = cfg.NasIp, FtpPort = cfg.FtpPort, Username = cfg.Username,
-            PasswordProtected = FtpPassword.ProtectForAgentStorage("wrong-pass"),
+            PasswordProtected = FtpPassword.ProtectForAgentStorage("wrong-pass"), Pairs = cfg.Pairs,
         };
 
         Assert.Equal((false, "NAS_IP em falta em File.ini"), await NasConnectivity.TestAsync(noAddress, site.Rclone()));
         var (ok, detail) = await NasConnectivity.TestAsync(wrongPass, site.Rclone());
         Assert.False(ok);
         Assert.Contains("530", detail);
+        var failed = await new AgentRuntime(site.TenantDir).CreateSync(wrongPass).RunAsync();
+        Assert.False(failed.Success);
+        Assert.True((int)failed.Summary["errors"] >= 1);
     }
 
     [Fact]
@@ -59,15 +62,19 @@ public class TrayJobTests
         site.WriteLocal("a.bak");
         var runtime = new AgentRuntime(site.TenantDir);
         var phases = new List<string>();
-        var sink = new CallbackSyncProgressSink(st => phases.Add(st.Phase));
+        LiveSyncState? live = null;
+        var sink = new CallbackSyncProgressSink(st => { phases.Add(st.Phase); live = st; });
 
         var first = await runtime.CreateSync(runtime.ReloadConfig(), sink).RunAsync();
+        var firstCopied = live!.RecentFiles.Count(r => r.Status == "Transferred");
         File.Delete(Path.Combine(site.LocalDir, "a.bak"));
         var blocked = await runtime.CreateSync(runtime.ReloadConfig(), sink).RunAsync();
         var forced = await runtime.CreateSync(runtime.ReloadConfig(), sink).RunAsync(default, new SyncRunOptions(true));
 
         Assert.True(first.Success, first.Status);
         Assert.Equal(["starting", "compare", "transfer", "done"], phases.Distinct().Take(4));
+        Assert.Equal(first.Summary["transferred"], firstCopied);
+        Assert.Equal(forced.Summary["deleted"], live.FilesDeleted);
         Assert.False(blocked.Success);
         Assert.Equal(true, blocked.Summary["sync_protection_blocked"]);
         Assert.True(forced.Success, forced.Status);

@@ -27,8 +27,15 @@ public sealed class MissionControlClient : IDisposable
     public static string ResolveApiBase()
     {
         var env = Environment.GetEnvironmentVariable("FENVANOR_API_BASE");
-        return env?.TrimEnd('/') ?? "https://backups.sample-dashboard.example";
+        return env?.TrimEnd('/') ?? AgentConstants.DefaultApiBase;
     }
+
+    /// <summary>
+    /// A dashboard that can't be reached, or whose Timeout ends the call, is a failed call; a
+    /// cancellation by the caller still ends the run.
+    /// </summary>
+    internal static bool IsFailedCall(Exception ex, CancellationToken ct) =>
+        ex is HttpRequestException || (ex is TaskCanceledException && !ct.IsCancellationRequested);
 
     /// <summary>Instalação — POST /api/agents/provision.</summary>
     public static async Task<ProvisionResult> ProvisionAgentAsync(
@@ -87,7 +94,7 @@ public sealed class MissionControlClient : IDisposable
             var r = await _http.GetAsync("api/ping", ct);
             return r.IsSuccessStatusCode;
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (IsFailedCall(ex, ct))
         {
             return false;
         }
@@ -95,10 +102,17 @@ public sealed class MissionControlClient : IDisposable
 
     public async Task<bool> VerifyAsync(CancellationToken ct = default)
     {
-        // Throws on a non-success status instead of returning false; only an explicit "ok": true
-        // counts as verified.
-        var r = await _http.GetFromJsonAsync<JsonElement>("api/agents/verify", ct);
-        return r.TryGetProperty("ok", out var ok) && ok.GetBoolean();
+        // A refused key (a non-success status) or an unreachable dashboard returns false; only an
+        // explicit "ok": true counts as verified.
+        try
+        {
+            var r = await _http.GetFromJsonAsync<JsonElement>("api/agents/verify", ct);
+            return r.TryGetProperty("ok", out var ok) && ok.GetBoolean();
+        }
+        catch (Exception ex) when (IsFailedCall(ex, ct))
+        {
+            return false;
+        }
     }
 
     public async Task<HeartbeatResponse> PostHeartbeatAsync(string serverIdentity, object? health, CancellationToken ct = default)
@@ -141,17 +155,17 @@ public sealed class MissionControlClient : IDisposable
         {
             Content = JsonContent.Create(payload),
         };
-        // Sync reports may be large, so this request gets a ten-minute window linked to the
-        // caller's token; the client's 30-second Timeout still applies and ends it first.
-        using var longCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        longCts.CancelAfter(TimeSpan.FromMinutes(10));
-        // Unreachable counts as not sent, so the caller keeps the report pending.
+        // Sync reports may be large, so this request gets its own client with a ten-minute window
+        // instead of the 30-second Timeout of the other calls.
+        using var http = new HttpClient { BaseAddress = _http.BaseAddress, Timeout = TimeSpan.FromMinutes(10) };
+        http.DefaultRequestHeaders.Add("X-API-KEY", _apiKey);
+        // Unreachable or timed out counts as not sent, so the caller keeps the report pending.
         try
         {
-            var res = await _http.SendAsync(req, longCts.Token);
+            var res = await http.SendAsync(req, ct);
             return res.IsSuccessStatusCode;
         }
-        catch (HttpRequestException)
+        catch (Exception ex) when (IsFailedCall(ex, ct))
         {
             return false;
         }
@@ -213,7 +227,7 @@ public sealed class MissionControlClient : IDisposable
     private async Task PostProgressQuietlyAsync(object body, CancellationToken ct)
     {
         try { await _http.PostAsJsonAsync("api/sync-progress", body, ct); }
-        catch (HttpRequestException) { }
+        catch (Exception ex) when (IsFailedCall(ex, ct)) { }
     }
 
     public async Task PostInventoryUpdateAsync(string server, object offsiteCompare, CancellationToken ct = default)
@@ -255,8 +269,11 @@ public sealed class MissionControlClient : IDisposable
         };
 
         var path = "api/agents/release-info?channel=" + Uri.EscapeDataString(channel);
-        var response = await http.GetAsync(path, ct);
-        // Any non-success status, like "ready" missing or false, means no release is available.
+        HttpResponseMessage response;
+        try { response = await http.GetAsync(path, ct); }
+        catch (Exception ex) when (IsFailedCall(ex, ct)) { return null; }
+        // Any non-success status or an unreachable dashboard, like "ready" missing or false, means
+        // no release is available.
         if (!response.IsSuccessStatusCode)
             return null;
 

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text.RegularExpressions;
 
 namespace LanveDex.Core.Config;
 
@@ -12,11 +11,16 @@ public sealed class AgentScheduleSettings
     public int HeartbeatHours { get; init; } = DefaultHeartbeatHours;
     public TimeSpan SyncTime { get; init; } = new(23, 59, 0);
 
+    /// <summary>A File.ini SyncAt that isn't a time of day falls back to 23:59.</summary>
     public static AgentScheduleSettings FromTenant(TenantConfig config)
-        => Parse(config.HeartbeatHours, config.SyncAt);
+    {
+        try { return Parse(config.HeartbeatHours, config.SyncAt); }
+        catch (FormatException) { return Parse(config.HeartbeatHours, null); }
+    }
 
     /// <summary>
-    /// Heartbeat values outside 1 to 24, or null, fall back to 1 hour.
+    /// Heartbeat values outside 1 to 24, or null, fall back to 1 hour; SyncAt text that isn't a
+    /// time of day throws FormatException.
     /// </summary>
     public static AgentScheduleSettings Parse(int? heartbeatHours, string? syncAt)
     {
@@ -36,16 +40,8 @@ public sealed class AgentScheduleSettings
                 CultureInfo.InvariantCulture, out var exact))
             return exact;
 
-        // Fallback pattern, for example "7:30:15". Hours up to 99 pass the regex, so "25:00"
-        // becomes 1 day 1 hour, not the default. Any other input gives 23:59.
-        var m = Regex.Match(raw, @"^(\d{1,2}):(\d{2})(?::(\d{2}))?$");
-        if (!m.Success)
-            return new TimeSpan(23, 59, 0);
-
-        var h = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
-        var mi = int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
-        var s = m.Groups[3].Success ? int.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture) : 0;
-        return new TimeSpan(h, mi, s);
+        // Any other input, such as "25:00" or "14h30", is not a time of day.
+        throw new FormatException("SyncAt invalido (ex: 23:59).");
     }
 
     /// <summary>

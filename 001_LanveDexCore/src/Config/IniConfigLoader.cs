@@ -101,35 +101,23 @@ public static class IniConfigLoader
     private static List<FolderPair> LoadPairsFromFoldersIni(string path)
     {
         var map = ParseIni(path);
-        // Keys are sorted as text, not by number, so Local10 comes before Local2; pairs stay
-        // aligned only while Local, Remote and Enabled keys use the same numbering.
+        // Keys are sorted as text, not by number, so Local10 comes before Local2.
         var locals = map.Where(kv => kv.Key.StartsWith("Local", StringComparison.OrdinalIgnoreCase))
             .OrderBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase)
-            .Select(kv => kv.Value)
-            .ToList();
-        var remotes = map.Where(kv => kv.Key.StartsWith("Remote", StringComparison.OrdinalIgnoreCase))
-            .OrderBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase)
-            .Select(kv => kv.Value)
-            .ToList();
-        var enabled = map.Where(kv => kv.Key.StartsWith("Enabled", StringComparison.OrdinalIgnoreCase))
-            .OrderBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase)
-            .Select(kv => kv.Value == "1")
             .ToList();
 
         var list = new List<FolderPair>();
-        // Pairs are matched by position in the sorted lists, so a missing Remote or Enabled key
-        // shifts later values onto the wrong Local entry.
-        for (var i = 0; i < locals.Count; i++)
+        // Remote{n} and Enabled{n} are matched to Local{n} by their number.
+        foreach (var (key, l) in locals)
         {
-            var l = locals[i];
-            // Blank Local entries are skipped, but their index still consumes a Remote and Enabled
-            // value.
+            // Blank Local entries are skipped.
             if (string.IsNullOrWhiteSpace(l))
                 continue;
-            var r = i < remotes.Count ? remotes[i] : "/Backups/";
+            var n = key["Local".Length..];
+            var r = map.GetValueOrDefault("Remote" + n) ?? "/Backups/";
             // Only the exact value "1" counts as enabled; a missing Enabled entry defaults to
             // enabled.
-            var en = i < enabled.Count ? enabled[i] : true;
+            var en = map.TryGetValue("Enabled" + n, out var e) ? e == "1" : true;
             list.Add(new FolderPair
             {
                 Enabled = en,

@@ -156,8 +156,15 @@ public sealed class HeartbeatEngine
         health["local_volumes"] = LocalVolumes(_config.Pairs);
 
         // The heartbeat is posted even when the NAS or the cloud checks failed, so the service
-        // always receives the health record.
-        var response = await mc.PostHeartbeatAsync(server, health, ct);
+        // always receives the health record. A dashboard that is down or refuses it ends the
+        // heartbeat here; the backup above has run and its report stays pending.
+        HeartbeatResponse response;
+        try { response = await mc.PostHeartbeatAsync(server, health, ct); }
+        catch (Exception ex) when (MissionControlClient.IsFailedCall(ex, ct))
+        {
+            _log.Warn("Heartbeat nao enviado ao Mission Control: " + ex.Message);
+            return new HeartbeatResult(nasOk, false, syncTriggered, nasOk ? null : nasMsg, "Heartbeat: Mission Control inacessivel - heartbeat nao enviado.");
+        }
         _log.Info($"Heartbeat OK - NAS={(nasOk ? "up" : "down")} cloud={(cloudOk ? "up" : "down")} commands={response.Commands.Count}");
 
         // The commands returned by the service run only after the heartbeat has been posted and

@@ -117,12 +117,13 @@ public sealed class SyncEngine
 
                 _log.Info($"COMPARE: unchanged={cUnch} transfer={cTrans} delete={cDel}");
 
-                // A failed compare does not count toward summary "errors", unlike a missing folder
-                // or an unreachable NAS. It only flips the overall status.
+                // A failed compare counts toward summary "errors", as a missing folder or an
+                // unreachable NAS do, and flips the overall status.
                 if (code != 0)
                 {
                     ok = false;
                     status = RcloneLogParser.FirstError(log) ?? $"Compare failed (exit {code})";
+                    summary["errors"] = (int)summary["errors"] + 1;
                     _log.Error("Compare failed: " + status);
                     continue;
                 }

@@ -17,14 +17,10 @@ public static class FtpRemoteBrowser
         // A root path maps to the bare remote name; any other path drops its slashes so "/a/b/"
         // becomes "FENVANOR_NAS:a/b".
         var fsTarget = remote == "/" ? "FENVANOR_NAS:" : $"FENVANOR_NAS:{remote.TrimStart('/').TrimEnd('/')}";
-        var (code, stdout, _) = await rclone.RunCliAsync(["lsd", fsTarget, "--max-depth", "1"], ct);
+        var (code, stdout, stderr) = await rclone.RunCliAsync(["lsd", fsTarget, "--max-depth", "1"], ct);
+        // rclone's trimmed stderr is the message, or a fixed text when that is empty.
         if (code != 0)
-        {
-            // Only stdout is captured here, so the message is the first stdout line or a fixed
-            // text when that is empty.
-            var firstErr = stdout.Split('\n').FirstOrDefault()?.Trim();
-            throw new InvalidOperationException(string.IsNullOrEmpty(firstErr) ? "rclone lsd failed" : firstErr);
-        }
+            throw new InvalidOperationException(string.IsNullOrWhiteSpace(stderr) ? "rclone lsd failed" : stderr.Trim());
 
         var dirs = new List<string>();
         foreach (var line in stdout.Split('\n'))
@@ -32,11 +28,11 @@ public static class FtpRemoteBrowser
             var t = line.Trim();
             // Lines ending in ';' are skipped along with blank ones.
             if (t.Length == 0 || t.EndsWith(';')) continue;
-            // Rows that start with a size and a yyyy-MM-dd date take the last whitespace-separated
-            // token as the name, so names containing spaces keep only their final word.
+            // Rows that start with a size and a yyyy-MM-dd date take the whole name after the size,
+            // date, time and count columns, spaces included.
             if (Regex.Match(t, @"^\s*-?\d+\s+\d{4}-\d{2}-\d{2}").Success)
             {
-                var tail = Regex.Match(t, @"\s+(\S+)\s*$");
+                var tail = Regex.Match(t, @"^-?\d+\s+\S+\s+\S+\s+-?\d+ (.+)$");
                 if (!tail.Success) continue;
                 var name = tail.Groups[1].Value.TrimEnd('/');
                 // "-1" is the placeholder size rclone prints for folders, so a lone "-1" token is

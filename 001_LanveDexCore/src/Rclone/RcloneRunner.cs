@@ -114,13 +114,8 @@ public sealed class RcloneRunner
                 TailLog(logFile, ref pos, liveState, onUpdate);
                 await Task.Delay(350, ct);
             }
-            // A final tail picks up lines written after the last poll.
+            // A final tail picks up lines written after the last poll; each line is applied once.
             TailLog(logFile, ref pos, liveState, onUpdate);
-            // The whole log is then reapplied to the state, so ApplyJsonLine has to give the same
-            // result when it sees a line twice.
-            if (File.Exists(logFile))
-                foreach (var line in File.ReadLines(logFile))
-                    RcloneLiveProgressParser.ApplyJsonLine(line, liveState);
             liveState.IsActive = false;
             onUpdate?.Invoke(liveState);
         }
@@ -194,7 +189,7 @@ public sealed class RcloneRunner
         {
             "--exclude", "*.tmp", "--exclude", "*.temp", "--exclude", "*.partial",
             "--exclude", "~*", "--exclude", "Thumbs.db", "--exclude", "desktop.ini", "--exclude", "*.lck",
-            "--min-size", "1"
+            "--min-size", "1B"
         };
 
         if (quickProbe)

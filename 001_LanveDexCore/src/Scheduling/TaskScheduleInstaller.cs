@@ -60,7 +60,9 @@ public static class TaskScheduleInstaller
             throw new FileNotFoundException("LanveDex.Service.exe nao encontrado", exePath);
 
         var schedule = AgentScheduleSettings.FromTenant(IniConfigLoader.Load(workDir));
-        CreateTask(HeartbeatTaskName, exePath, "heartbeat", ["/SC", "HOURLY", "/MO", schedule.HeartbeatHours.ToString()], user, password, loggedOnOnly);
+        // schtasks takes HOURLY modifiers 1 to 23 only, so 24 hours is a daily trigger.
+        string[] every = schedule.HeartbeatHours == 24 ? ["/SC", "DAILY"] : ["/SC", "HOURLY", "/MO", schedule.HeartbeatHours.ToString()];
+        CreateTask(HeartbeatTaskName, exePath, "heartbeat", every, user, password, loggedOnOnly);
         CreateTask(SyncTaskName, exePath, "sync", ["/SC", "DAILY", "/ST", schedule.SyncTime.ToString(@"hh\:mm")], user, password, loggedOnOnly);
         log?.Info($"Task Scheduler: {HeartbeatTaskName} e {SyncTaskName} instaladas ({schedule.DescribeForUi()}).");
     }

@@ -99,6 +99,8 @@ public sealed class TestSite : IDisposable
         return path;
     }
 
+    public string LogPath => Path.Combine(TenantDir, "Logs", "LanveDex.log");
+
     public string NasPath(string relative) => Path.Combine(NasRoot, "Backups", relative);
 
     /// <summary>Queues a command for the tenant's next heartbeat on the dashboard stand-in.</summary>

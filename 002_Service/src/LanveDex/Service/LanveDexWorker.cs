@@ -79,8 +79,8 @@ public sealed class LanveDexWorker : BackgroundService
                 _lastHeartbeat = now;
             }
 
-            // Matches only the exact configured minute; if that minute's tick is missed, that
-            // day's sync is skipped.
+            // Runs at or after the configured time, so a missed tick or a machine that was off
+            // at SyncAt still syncs that day.
             if (!ShouldRunDailySync(now, schedule))
                 continue;
 
@@ -98,7 +98,7 @@ public sealed class LanveDexWorker : BackgroundService
     private static bool ShouldRunDailySync(DateTime now, AgentScheduleSettings schedule)
     {
         var t = schedule.SyncTime;
-        return now.Hour == t.Hours && now.Minute == t.Minutes;
+        return now.TimeOfDay >= t;
     }
 
     private void TryLoadDailyMarker()

@@ -570,11 +570,12 @@ namespace LanveDex.Setup
                         Protocol = string.IsNullOrWhiteSpace(TxtOffProto.Text) ? "sftp" : TxtOffProto.Text.Trim()
                     }, string.IsNullOrEmpty(TxtOffPass.Password) ? null : TxtOffPass.Password);
                 }
+                // rclone is ensured before the service starts, so the two never download it at once.
+                await RcloneInstaller.EnsureAsync(dir, new FileAgentLogger(dir));
                 WindowsServiceInstaller.Install(Path.Combine(dir, "LanveDex.Service.exe"));
 
                 // The config is reloaded from disk so the NAS test uses exactly what was written.
                 var cfg = IniConfigLoader.Load(dir);
-                await RcloneInstaller.EnsureAsync(dir, new FileAgentLogger(dir));
                 var log = new FileAgentLogger(dir);
                 var runner = new RcloneRunner(dir, log);
                 // A failed NAS test does not throw. The install still counts as done, and the

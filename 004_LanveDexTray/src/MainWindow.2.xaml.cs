@@ -132,11 +132,11 @@ public partial class MainWindow : Window
     private static string FormatSpeed(double bps) => FormatBytes((long)bps) + "/s";
 
     /// <summary>
-    /// Null, zero and negative ETAs all show "-". The hh format shows hours modulo 24 only, so an
-    /// ETA of 25 hours appears as 01:00:00.
+    /// Null, zero and negative ETAs all show "-". Hours are whole, so an ETA of 25 hours appears
+    /// as 25:00:00.
     /// </summary>
     private static string FormatEta(double? seconds) =>
-        seconds is > 0 ? TimeSpan.FromSeconds(seconds.Value).ToString(@"hh\:mm\:ss", Pt) : "-";
+        seconds is > 0 ? $"{(long)(seconds.Value / 3600):00}:" + TimeSpan.FromSeconds(seconds.Value).ToString(@"mm\:ss", Pt) : "-";
 
     private static readonly System.Globalization.CultureInfo Pt = System.Globalization.CultureInfo.GetCultureInfo("pt-PT");
 
@@ -437,7 +437,8 @@ public partial class MainWindow : Window
             })
             .ToList();
 
-        // FtpPort is always taken from disk because the form has no port field.
+        // FtpPort and the sync protection settings are always taken from disk because the form
+        // has no fields for them.
         return new TenantConfig
         {
             TenantDir = baseCfg.TenantDir,
@@ -447,6 +448,7 @@ public partial class MainWindow : Window
             PasswordProtected = passwordEnc,
             ApiKey = CfgApiKey.Text.Trim(),
             FtpPort = baseCfg.FtpPort,
+            Protection = baseCfg.Protection,
             Pairs = pairs
         };
     }
@@ -816,8 +818,9 @@ public partial class MainWindow : Window
                         MessageBoxButton.YesNo,
                         MessageBoxImage.Warning) == MessageBoxResult.Yes)
                 {
-                    // Retries with forced options after confirmation. The outer finally still runs
-                    // after this nested run, so SetBusy(false) is called twice, both harmlessly.
+                    // Retries with forced options after confirmation. Busy is cleared first so the
+                    // nested run starts; the outer finally still runs after it, harmlessly.
+                    SetBusy(false);
                     await RunSyncAsync(new SyncRunOptions(true));
                     return;
                 }

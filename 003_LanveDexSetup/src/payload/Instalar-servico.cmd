@@ -8,6 +8,19 @@ if not exist "%EXE%" (
   exit /b 1
 )
 sc stop LanveDex >nul 2>&1
+rem Espera ate o servico parar (ou nao existir) antes de o apagar e criar de novo.
+set /a N=0
+:waitstop
+sc query LanveDex >nul 2>&1 || goto stopped
+sc query LanveDex | find "STOPPED" >nul && goto stopped
+set /a N+=1
+if %N% gtr 45 (
+  echo Servico LanveDex nao parou a tempo
+  exit /b 1
+)
+timeout /t 2 /nobreak >nul
+goto waitstop
+:stopped
 sc delete LanveDex >nul 2>&1
 sc create LanveDex binPath= "%EXE%" start= auto DisplayName= "Fenvanor Backups Agent"
 if errorlevel 1 exit /b 1

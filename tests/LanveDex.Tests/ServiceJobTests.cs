@@ -69,7 +69,7 @@ public class ServiceJobTests
         var (downCode, downOutput) = await site.RunServiceAsync("heartbeat", down);
         Assert.True(downCode == 0, downOutput);
         Assert.True(File.Exists(pending));
-        Assert.Contains("Heartbeat nao enviado", File.ReadAllText(site.LogPath));
+        Assert.Contains("Heartbeat nao enviado", site.ReadLog());
 
         Assert.Equal(0, (await site.RunServiceAsync("heartbeat")).Code);
         Assert.False(File.Exists(pending));
@@ -119,16 +119,12 @@ public class ServiceJobTests
         using var site = await TestSite.StartAsync();
         IniConfigStore.SaveSchedule(site.TenantDir, 1, "00:00");
         var marker = FenvanorPaths.LastDailySyncMarker(site.TenantDir);
-        using var proc = Process.Start(site.ServiceStartInfo(null))!;
-        _ = proc.StandardOutput.ReadToEndAsync();
-        _ = proc.StandardError.ReadToEndAsync();
+        using var proc = StartService(site, site.ApiBase);
         try
         {
-            for (var deadline = DateTime.UtcNow.AddMinutes(2); site.Received("heartbeats").Count == 0; await Task.Delay(250))
-                Assert.True(DateTime.UtcNow < deadline && !proc.HasExited, "no heartbeat from the service");
+            await WhileRunningAsync(proc, () => site.Received("heartbeats").Count > 0, TimeSpan.FromMinutes(2), "no heartbeat from the service");
             // The first one-minute tick runs the day's sync, SyncAt being past.
-            for (var deadline = DateTime.UtcNow.AddMinutes(3); !File.Exists(marker); await Task.Delay(500))
-                Assert.True(DateTime.UtcNow < deadline && !proc.HasExited, "no daily sync from the service");
+            await WhileRunningAsync(proc, () => File.Exists(marker), TimeSpan.FromMinutes(3), "no daily sync from the service");
         }
         finally
         {
@@ -143,16 +139,13 @@ public class ServiceJobTests
     public async Task Service_mode_without_the_dashboard_keeps_running_after_its_first_heartbeat()
     {
         using var site = await TestSite.StartAsync();
-        using var proc = Process.Start(site.ServiceStartInfo(null, TestSite.UnreachableApiBase()))!;
-        _ = proc.StandardOutput.ReadToEndAsync();
-        _ = proc.StandardError.ReadToEndAsync();
+        using var proc = StartService(site, TestSite.UnreachableApiBase());
         try
         {
-            for (var deadline = DateTime.UtcNow.AddMinutes(2); !ReadLog(site).Contains("Heartbeat nao enviado"); await Task.Delay(250))
-                Assert.True(DateTime.UtcNow < deadline && !proc.HasExited, "no heartbeat attempt from the service");
+            await WhileRunningAsync(proc, () => site.ReadLog().Contains("Heartbeat nao enviado"), TimeSpan.FromMinutes(2), "no heartbeat attempt from the service");
             // The update check that follows fails as quietly; the loop then waits for its tick.
             await Task.Delay(TimeSpan.FromSeconds(5));
-            Assert.False(proc.HasExited, ReadLog(site));
+            Assert.False(proc.HasExited, site.ReadLog());
         }
         finally
         {
@@ -160,6 +153,19 @@ public class ServiceJobTests
         }
     }
 
-    private static string ReadLog(TestSite site) =>
-        File.Exists(site.LogPath) ? File.ReadAllText(site.LogPath) : "";
+    /// <summary>The service with no mode argument, its output drained.</summary>
+    private static Process StartService(TestSite site, string apiBase)
+    {
+        var proc = Process.Start(site.ServiceStartInfo(null, apiBase))!;
+        _ = proc.StandardOutput.ReadToEndAsync();
+        _ = proc.StandardError.ReadToEndAsync();
+        return proc;
+    }
+
+    /// <summary>Waits for done while the service runs; fails if it exits or the time runs out.</summary>
+    private static async Task WhileRunningAsync(Process proc, Func<bool> done, TimeSpan timeout, string message)
+    {
+        for (var deadline = DateTime.UtcNow + timeout; !done(); await Task.Delay(250))
+            Assert.True(DateTime.UtcNow < deadline && !proc.HasExited, message);
+    }
 }

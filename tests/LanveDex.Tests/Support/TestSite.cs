@@ -99,7 +99,12 @@ public sealed class TestSite : IDisposable
         return path;
     }
 
-    public string LogPath => Path.Combine(TenantDir, "Logs", "LanveDex.log");
+    /// <summary>The agent's log, empty until it is written.</summary>
+    public string ReadLog()
+    {
+        var path = Path.Combine(TenantDir, "Logs", "LanveDex.log");
+        return File.Exists(path) ? File.ReadAllText(path) : "";
+    }
 
     public string NasPath(string relative) => Path.Combine(NasRoot, "Backups", relative);
 

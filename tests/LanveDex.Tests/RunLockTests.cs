@@ -1,3 +1,4 @@
+using LanveDex.Core.Config;
 using LanveDex.Core.State;
 using LanveDex.Tests.Support;
 
@@ -29,16 +30,21 @@ public class RunLockTests
     }
 
     [Fact]
-    public async Task A_sync_in_another_process_is_skipped_while_the_lock_is_held()
+    public async Task A_sync_in_another_process_is_skipped_while_the_lock_is_held_and_leaves_the_force_flag()
     {
         using var site = await TestSite.StartAsync();
         site.WriteLocal("a.bak");
+
+        var ini = Path.Combine(site.TenantDir, "File.ini");
+        IniConfigStore.SetSyncForceOnce(site.TenantDir, true);
 
         using (RunLock.TryAcquire(site.TenantDir, "tray"))
             Assert.Equal(2, (await site.RunServiceAsync("sync")).Code);
 
         Assert.Empty(site.Received("sync_reports"));
+        Assert.Contains("SyncForceOnce=1", File.ReadAllText(ini));
         Assert.Equal(0, (await site.RunServiceAsync("sync")).Code);
         Assert.True(File.Exists(site.NasPath("a.bak")));
+        Assert.Contains("SyncForceOnce=0", File.ReadAllText(ini));
     }
 }

@@ -46,6 +46,24 @@ public class ServiceJobTests
         using var state = JsonDocument.Parse(File.ReadAllText(FenvanorPaths.LocalSyncState(site.TenantDir)));
         Assert.Equal("Success", state.RootElement.GetProperty("status").GetString());
         Assert.True(File.Exists(site.NasPath("sub/b.bak")));
+        Assert.Empty(Directory.GetFiles(FenvanorPaths.RcloneLogsDir(site.TenantDir), "sync_*.log"));
+    }
+
+    [Fact]
+    public async Task Heartbeat_whose_dry_run_fails_is_not_in_sync_and_its_sync_reports_the_failure()
+    {
+        using var site = await TestSite.StartAsync();
+        site.WriteLocal("a.bak");
+        // The pair's remote folder is a file on the NAS, so every rclone run on it fails.
+        TestSite.WriteFile(site.NasRoot, "Backups");
+
+        var (code, output) = await site.RunServiceAsync("heartbeat");
+
+        Assert.True(code == 0, output);
+        var health = Assert.Single(site.Received("heartbeats")).GetProperty("health");
+        Assert.True(health.GetProperty("nas_reachable").GetBoolean());
+        Assert.False(health.GetProperty("sync_plan").GetProperty("in_sync").GetBoolean());
+        Assert.NotEqual("Success", Assert.Single(site.Received("sync_reports")).GetProperty("status").GetString());
     }
 
     [Fact]

@@ -83,6 +83,44 @@ public class TrayJobTests
     }
 
     [Fact]
+    public async Task Sincronizar_cancelled_ends_rclone_and_the_live_state()
+    {
+        using var site = await TestSite.StartAsync();
+        site.WriteLocal("big.bak", 4 << 20);
+        var rclone = site.Rclone();
+        await rclone.ConfigureNasRemoteAsync(site.Config());
+        var live = new LiveSyncState();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+
+        // A slow copy, so that the cancel comes while rclone runs.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => rclone.RunLiveAsync(
+            ["copy", site.LocalDir, "FENVANOR_NAS:Backups", "--bwlimit", "64k"], Path.Combine(site.Root, "live.log"), live, null, cts.Token));
+
+        Assert.False(live.IsActive);
+        bool RcloneRuns() => Directory.GetDirectories("/proc").Any(d =>
+        {
+            try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(site.LocalDir); } catch (IOException) { return false; }
+        });
+        for (var deadline = DateTime.UtcNow.AddSeconds(5); RcloneRuns() && DateTime.UtcNow < deadline;)
+            await Task.Delay(100);
+        Assert.False(RcloneRuns());
+    }
+
+    [Fact]
+    public void Live_progress_reads_a_stats_block_whose_etas_are_still_unknown()
+    {
+        var live = new LiveSyncState();
+
+        RcloneLiveProgressParser.ApplyJsonLine(
+            """{"level":"info","msg":"stats","stats":{"bytes":1024,"eta":null,"speed":0,"totalBytes":4096,"totalTransfers":1,"transfers":0,"transferring":[{"bytes":1024,"eta":null,"name":"a.bak","percentage":25,"size":4096,"speed":0}]}}""",
+            live);
+
+        Assert.Null(live.EtaSeconds);
+        Assert.Equal(25, Assert.Single(live.ActiveTransfers).Percentage);
+        Assert.Equal("a.bak", live.CurrentFile);
+    }
+
+    [Fact]
     public async Task Offsite_compare_with_the_saved_password_is_posted_to_the_dashboard()
     {
         using var site = await TestSite.StartAsync();

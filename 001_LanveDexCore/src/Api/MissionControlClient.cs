@@ -50,7 +50,7 @@ public sealed class MissionControlClient : IDisposable
             admin_password = adminPassword,
             server = Environment.MachineName,
             user = Environment.UserName,
-            agent_version = "4.0.9",
+            agent_version = AgentVersion.Current,
             install_path = installDir,
         };
 
@@ -120,7 +120,7 @@ public sealed class MissionControlClient : IDisposable
         var payload = new
         {
             server = serverIdentity,
-            agent_version = "4.0.9",
+            agent_version = AgentVersion.Current,
             health,
         };
 
@@ -196,7 +196,7 @@ public sealed class MissionControlClient : IDisposable
         var body = new
         {
             server,
-            agent_version = "4.0.9",
+            agent_version = AgentVersion.Current,
             data,
         };
 
@@ -208,7 +208,7 @@ public sealed class MissionControlClient : IDisposable
         var body = new
         {
             server,
-            agent_version = "4.0.9",
+            agent_version = AgentVersion.Current,
             data = new
             {
                 phase = "idle",

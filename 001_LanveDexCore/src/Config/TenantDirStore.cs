@@ -68,12 +68,10 @@ public static class TenantDirStore
             if (string.IsNullOrWhiteSpace(imagePath))
                 return null;
 
-            // ImagePath may be quoted and followed by arguments; the text up to the first space is
-            // taken as the executable.
-            imagePath = imagePath.Trim().Trim('"');
-            // An unquoted path containing spaces is cut at the first space, so such installs
-            // return a wrong folder and then null.
-            var exe = imagePath.Split(' ', 2)[0].Trim('"');
+            // ImagePath may be quoted and followed by arguments: a quoted path runs to its closing
+            // quote, an unquoted one to the first space.
+            imagePath = imagePath.Trim();
+            var exe = imagePath.StartsWith('"') ? imagePath[1..].Split('"', 2)[0] : imagePath.Split(' ', 2)[0];
             if (string.IsNullOrWhiteSpace(exe))
                 return null;
 

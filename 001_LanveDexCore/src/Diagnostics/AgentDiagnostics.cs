@@ -19,7 +19,7 @@ public static class AgentDiagnostics
     public static async Task<List<DiagnosticRow>> RunFullAsync(TenantConfig config, RcloneRunner rclone, CancellationToken ct = default)
     {
         var rows = new List<DiagnosticRow>();
-        rows.Add(new DiagnosticRow("OK", "Fenvanor Agent version", "4.0.9"));
+        rows.Add(new DiagnosticRow("OK", "Fenvanor Agent version", AgentVersion.Current));
         rows.Add(new DiagnosticRow("OK", "User", $"{Environment.UserDomainName}\\{Environment.UserName}"));
         rows.Add(new DiagnosticRow("OK", "Computer", Environment.MachineName));
 
@@ -131,7 +131,7 @@ public static class AgentDiagRunner
 
         try
         {
-            Line("Fenvanor Agent diagnostic v4.0.9");
+            Line($"Fenvanor Agent diagnostic v{AgentVersion.Current}");
             Line($"Machine: {Environment.MachineName}");
             Line($"User: {Environment.UserDomainName}\\{Environment.UserName}");
             Line($"TenantDir: {tenantDir}");

@@ -9,15 +9,16 @@ public static class RcloneDiagnostics
         if (!RcloneInstaller.IsReady(tenantDir))
             return (false, "rclone.exe not found — use Instalar rclone");
 
-        // A nonzero exit still counts as Ok whenever any output line exists, so Ok means "rclone
+        // A nonzero exit still counts as Ok whenever rclone printed a line, so Ok means "rclone
         // answered" rather than "exit 0".
         var (code, stdout, stderr) = await rclone.RunCliAsync(["version"]);
         var text = stdout;
         var firstLine = text.Split('\n').FirstOrDefault()?.Trim();
         if (string.IsNullOrEmpty(firstLine))
             firstLine = stderr.Trim();
+        var ok = code == 0 || !string.IsNullOrEmpty(firstLine);
         if (code != 0 && string.IsNullOrEmpty(firstLine))
             firstLine = $"exit {code}";
-        return (code == 0 || !string.IsNullOrEmpty(firstLine), firstLine ?? "?");
+        return (ok, firstLine ?? "?");
     }
 }

@@ -52,9 +52,9 @@ public static class EaseusScanner
             {
                 foreach (var dir in Directory.GetDirectories(localRoot))
                 {
-                    // A single unreadable subfolder throws out of the whole loop, so the later
-                    // subfolders are skipped too and only those added so far remain.
-                    if (Directory.EnumerateFiles(dir, "*.*", SearchOption.AllDirectories).Any(f => ImageExt.IsMatch(f)))
+                    // Unreadable folders are passed over, so one of them does not hide the later
+                    // subfolders.
+                    if (Directory.EnumerateFiles(dir, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32 }).Any(f => ImageExt.IsMatch(f)))
                         candidates.Add(dir);
                 }
             }

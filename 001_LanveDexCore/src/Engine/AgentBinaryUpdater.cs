@@ -134,7 +134,8 @@ public static class AgentBinaryUpdater
             {
                 var dest = CombineInside(tenantDir, art.Filename);
                 var staged = CombineInside(stagingDir, art.Filename);
-                if (!File.Exists(staged))
+                // The running tray exe is copied by its script once the tray has exited.
+                if (!File.Exists(staged) || (trayPair is not null && waitForTrayProcessId is > 0 && staged == trayPair.Value.Staged))
                     continue;
                 File.Copy(staged, dest, overwrite: true);
                 log?.Info($"Actualizado {art.Filename}");

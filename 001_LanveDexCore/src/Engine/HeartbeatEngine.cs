@@ -92,7 +92,7 @@ public sealed class HeartbeatEngine
             ["machine"] = Environment.MachineName,
             ["install_dir"] = _config.TenantDir,
             ["tenant_id"] = server,
-            ["agent_version"] = "4.0.9",
+            ["agent_version"] = AgentVersion.Current,
             ["agent_runtime"] = "dotnet",
             ["heartbeat_mode"] = "smart",
             ["checked_at"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
@@ -142,6 +142,8 @@ public sealed class HeartbeatEngine
                 };
                 if (plan.NeedsSync)
                 {
+                    if (plan.Errors.Count > 0)
+                        _log.Warn("Heartbeat: dry-run falhou - " + plan.Errors[0]);
                     _log.Info($"Heartbeat: por sincronizar (transfer={plan.Transfer} delete={plan.Delete}) - a iniciar sync");
                     await _sync.RunAsync(ct);
                     syncTriggered = true;
@@ -306,10 +308,10 @@ public sealed class HeartbeatEngine
         public int Unchanged { get; set; }
         public List<string> Errors { get; } = [];
         /// <summary>
-        /// A sync is needed when there is at least one transfer or delete; unchanged files and
-        /// errors do not affect it.
+        /// A sync is needed when there is at least one transfer or delete, or when a dry-run
+        /// failed, so that the sync reports the failure; unchanged files do not affect it.
         /// </summary>
-        public bool NeedsSync => Transfer + Delete > 0;
+        public bool NeedsSync => Transfer + Delete > 0 || Errors.Count > 0;
     }
 }
 

@@ -31,14 +31,6 @@ public sealed class SyncEngine
     {
         options ??= new SyncRunOptions();
         var allowDangerousDeletes = options.AllowDangerousDeletes;
-        // The one-shot force flag is consumed only when the caller did not already allow dangerous
-        // deletes. A forced caller therefore leaves the flag set for a later run.
-        if (!allowDangerousDeletes && IniConfigStore.TryConsumeSyncForceOnce(_config.TenantDir))
-        {
-            allowDangerousDeletes = true;
-            _log.Warn("SyncForceOnce=1 consumido — este sync permite deletes no NAS (proteccao desactivada).");
-        }
-
         // Only one sync per tenant directory may run at a time. The guard is held until the method
         // returns, covering inventory, state save and report as well.
         using var guard = RunLock.TryAcquire(_config.TenantDir, "sync");
@@ -46,6 +38,14 @@ public sealed class SyncEngine
         {
             _log.Warn("Sync skipped - another run active");
             return SyncResult.Skipped();
+        }
+
+        // The one-shot force flag is consumed only when the caller did not already allow dangerous
+        // deletes. A forced caller therefore leaves the flag set for a later run.
+        if (!allowDangerousDeletes && IniConfigStore.TryConsumeSyncForceOnce(_config.TenantDir))
+        {
+            allowDangerousDeletes = true;
+            _log.Warn("SyncForceOnce=1 consumido — este sync permite deletes no NAS (proteccao desactivada).");
         }
 
         var server = _config.EmpName ?? "unknown";
@@ -125,8 +125,12 @@ public sealed class SyncEngine
                     status = RcloneLogParser.FirstError(log) ?? $"Compare failed (exit {code})";
                     summary["errors"] = (int)summary["errors"] + 1;
                     _log.Error("Compare failed: " + status);
+                    try { File.Delete(log); } catch { }
                     continue;
                 }
+                // The dry-run log has been read; removing it here keeps the early exits below from
+                // leaving it behind.
+                try { File.Delete(log); } catch { }
 
                 // Protection is judged on the dry-run plan. If it blocks, the pair is skipped
                 // without touching the NAS. Its arguments also shape the real sync command below.
@@ -362,7 +366,7 @@ public sealed class SyncEngine
             ["machine"] = Environment.MachineName,
             ["install_dir"] = _config.TenantDir,
             ["tenant_id"] = _config.EmpName,
-            ["agent_version"] = "4.0.9",
+            ["agent_version"] = AgentVersion.Current,
             ["agent_runtime"] = "dotnet",
             ["heartbeat_mode"] = "smart",
         };
@@ -420,7 +424,7 @@ public sealed class SyncEngine
             ["server"] = _config.EmpName,
             ["at"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
             ["status"] = final,
-            ["agent_version"] = "4.0.9",
+            ["agent_version"] = AgentVersion.Current,
             ["machine"] = Environment.MachineName,
             ["summary"] = summary,
             ["nas_reachable"] = health.GetValueOrDefault("nas_reachable"),
@@ -450,7 +454,7 @@ public sealed class SyncEngine
             ["sync_summary"] = summary,
             ["files"] = recentLocal,
             ["health"] = health,
-            ["agent_version"] = "4.0.9",
+            ["agent_version"] = AgentVersion.Current,
             ["folder_pairs"] = pairs.Select(p => new Dictionary<string, object?>
             {
                 ["local"] = p.Local,

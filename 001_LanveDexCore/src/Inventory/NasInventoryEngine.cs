@@ -43,7 +43,7 @@ public static class NasInventoryEngine
             {
                 long lb = 0;
                 int lc = 0;
-                foreach (var file in Directory.EnumerateFiles(local, "*", SearchOption.AllDirectories))
+                foreach (var file in Directory.EnumerateFiles(local, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
                 {
                     lc++;
                     try { lb += new FileInfo(file).Length; } catch { /* ignore */ }
@@ -52,7 +52,9 @@ public static class NasInventoryEngine
                 info["local_bytes"] = lb;
             }
 
-            var (sc, sojson, _) = await rclone.RunCliAsync(new[] { "size", remotePath, "--json" }, ct);
+            var (sc, sojson, serr) = await rclone.RunCliAsync(new[] { "size", remotePath, "--json" }, ct);
+            if (sc != 0)
+                log.Warn($"NAS size falhou ({remoteRel}): {serr.Trim()}");
             if (sc == 0 && !string.IsNullOrWhiteSpace(sojson))
             {
                 try
@@ -69,7 +71,9 @@ public static class NasInventoryEngine
             }
 
             var files = (List<object>)info["files"]!;
-            var (lsc, lojson, _) = await rclone.RunCliAsync(new[] { "lsjson", remotePath, "--files-only", "--max-depth", "5" }, ct);
+            var (lsc, lojson, lserr) = await rclone.RunCliAsync(new[] { "lsjson", remotePath, "--files-only", "--max-depth", "5" }, ct);
+            if (lsc != 0)
+                log.Warn($"NAS lsjson falhou ({remoteRel}): {lserr.Trim()}");
             if (lsc == 0 && !string.IsNullOrWhiteSpace(lojson) && lojson.Trim() != "[]")
             {
                 try
@@ -79,10 +83,11 @@ public static class NasInventoryEngine
                     foreach (var el in doc.RootElement.EnumerateArray())
                     {
                         if (idx++ >= 5000) break;
+                        var dir = el.TryGetProperty("Path", out var p) ? Path.GetDirectoryName(p.GetString())?.Replace('\\', '/') : null;
                         files.Add(new Dictionary<string, object?>
                         {
                             ["file"] = el.TryGetProperty("Name", out var n) ? n.GetString() : "",
-                            ["path"] = info["remote"],
+                            ["path"] = string.IsNullOrEmpty(dir) ? info["remote"] : $"{remoteRel}/{dir}".TrimStart('/'),
                             ["size"] = el.TryGetProperty("Size", out var s) ? s.GetInt64() : 0L,
                             ["time"] = el.TryGetProperty("ModTime", out var t) ? t.GetString() : "",
                             ["status"] = "On NAS",

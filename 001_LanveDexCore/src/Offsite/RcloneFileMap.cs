@@ -15,13 +15,13 @@ public static class RcloneFileMap
         CancellationToken ct = default)
     {
         // --no-mimetype and --no-modtime skip metadata that is not needed here
-        var (code, stdout, _) = await rclone.RunCliAsync(
+        var (code, stdout, stderr) = await rclone.RunCliAsync(
             ["lsjson", remotePath, "--recursive", "--files-only", "--no-mimetype", "--no-modtime"], ct);
         // Empty output also counts as failure, since an empty folder still yields "[]".
         if (code != 0 || string.IsNullOrWhiteSpace(stdout))
         {
-            var tail = stdout.Trim();
-            // The error text is capped at 180 characters of stdout.
+            var tail = (stdout + stderr).Trim();
+            // The error text is capped at 180 characters of stdout and stderr.
             if (tail.Length > 180) tail = tail[..180];
             return (false, new(), 0, 0, $"rclone lsjson failed ({code}) {tail}".Trim());
         }

@@ -54,10 +54,11 @@ public static class RsyncDaemonLister
         using var proc = Process.Start(psi);
         if (proc is null)
             return (false, new(), 0, 0, "rsync failed to start");
-        // stdout is read to end before stderr, so a large stderr output can fill its pipe and
+        // stderr is drained alongside stdout, so a large stderr output cannot fill its pipe and
         // stall.
+        var stderrTask = proc.StandardError.ReadToEndAsync();
         var stdout = proc.StandardOutput.ReadToEnd();
-        var stderr = proc.StandardError.ReadToEnd();
+        var stderr = stderrTask.Result;
         proc.WaitForExit(120_000);
         // ExitCode is read even when the 120 s wait expired, in which case it throws because the
         // process is still running.

@@ -100,6 +100,12 @@ public sealed class RcloneRunner
         psi.Environment["RCLONE_CONFIG"] = FenvanorPaths.RcloneConfig(_tenantDir);
 
         using var proc = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start rclone");
+        // Cancelling ends rclone as well, and a live run is no longer active.
+        using var onCancel = ct.Register(() =>
+        {
+            try { proc.Kill(entireProcessTree: true); } catch { }
+            if (liveState is not null) liveState.IsActive = false;
+        });
 
         // Live mode polls the JSON log every 350 ms instead of reading stdout.
         if (live && liveState is not null)
@@ -109,7 +115,6 @@ public sealed class RcloneRunner
             long pos = 0;
             while (!proc.HasExited)
             {
-                // Throwing here leaves rclone running and IsActive true.
                 ct.ThrowIfCancellationRequested();
                 TailLog(logFile, ref pos, liveState, onUpdate);
                 await Task.Delay(350, ct);
@@ -142,12 +147,12 @@ public sealed class RcloneRunner
                 return;
             fs.Seek(pos, SeekOrigin.Begin);
             using var sr = new StreamReader(fs);
-            string? line;
-            while ((line = sr.ReadLine()) is not null)
-                RcloneLiveProgressParser.ApplyJsonLine(line, state);
-            // The offset is taken from the stream; the StreamReader has reached the end of the
-            // file, so no buffered data is lost.
-            pos = fs.Position;
+            // Only whole lines are applied; a line rclone is still writing waits for the next poll.
+            var text = sr.ReadToEnd();
+            var complete = text[..(text.LastIndexOf('\n') + 1)];
+            foreach (var line in complete.Split('\n'))
+                RcloneLiveProgressParser.ApplyJsonLine(line.TrimEnd('\r'), state);
+            pos += System.Text.Encoding.UTF8.GetByteCount(complete);
             onUpdate?.Invoke(state);
         }
         catch { }
@@ -169,10 +174,11 @@ public sealed class RcloneRunner
         psi.Environment["RCLONE_CONFIG"] = FenvanorPaths.RcloneConfig(_tenantDir);
 
         using var proc = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start rclone");
-        // Stdout and stderr are read one after the other, so heavy stderr output could stall
-        // rclone before stdout ends.
+        // Stdout and stderr are read together, so heavy stderr output cannot stall rclone before
+        // stdout ends.
+        var stderrTask = proc.StandardError.ReadToEndAsync(ct);
         var stdout = await proc.StandardOutput.ReadToEndAsync(ct);
-        var stderr = await proc.StandardError.ReadToEndAsync(ct);
+        var stderr = await stderrTask;
         await proc.WaitForExitAsync(ct);
         return (proc.ExitCode, stdout, stderr);
     }

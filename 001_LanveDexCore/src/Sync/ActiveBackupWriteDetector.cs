@@ -17,13 +17,16 @@ public static class ActiveBackupWriteDetector
         foreach (var pair in pairs.Where(p => p.Enabled))
         {
             // A trailing backslash is trimmed before the existence check, and the trimmed form
-            // appears in the reason text.
+            // appears in the reason text; a drive root keeps its backslash ("D:" alone is the
+            // drive's current folder).
             var root = pair.Local.TrimEnd('\\');
+            if (root.EndsWith(':'))
+                root += '\\';
             if (!Directory.Exists(root))
                 continue;
             try
             {
-                var recent = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
+                var recent = Directory.EnumerateFiles(root, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                     .Select(f => new FileInfo(f))
                     .Where(fi => fi.LastWriteTime > cutoff && LooksLikeActiveBackupTemp(fi))
                     .ToList();

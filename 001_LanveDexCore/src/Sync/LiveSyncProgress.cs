@@ -197,8 +197,9 @@ public static class RcloneLiveProgressParser
                     state.FilesTotal = tt.GetInt32();
                 if (stats.TryGetProperty("speed", out var sp))
                     state.SpeedBps = sp.GetDouble();
+                // rclone sends a null eta while it is unknown.
                 if (stats.TryGetProperty("eta", out var eta))
-                    state.EtaSeconds = eta.GetDouble();
+                    state.EtaSeconds = eta.ValueKind == JsonValueKind.Number ? eta.GetDouble() : null;
 
                 if (stats.TryGetProperty("transferring", out var transferring))
                     ApplyTransferring(state, transferring);
@@ -337,7 +338,7 @@ public static class RcloneLiveProgressParser
             var pct = item.TryGetProperty("percentage", out var pv)
                 ? (int)Math.Round(pv.GetDouble())
                 : size > 0 ? (int)Math.Round(100.0 * bytes / size) : 0;
-            var eta = item.TryGetProperty("eta", out var ev) ? ev.GetDouble() : (double?)null;
+            var eta = item.TryGetProperty("eta", out var ev) && ev.ValueKind == JsonValueKind.Number ? ev.GetDouble() : (double?)null;
             var speed = item.TryGetProperty("speed", out var spv) ? spv.GetDouble() : 0;
             var row = new LiveTransferRow
             {

@@ -33,7 +33,7 @@ public sealed class LanveDexWorker : BackgroundService
         // Reloaded from disk rather than taken from the injected config, so edits made since
         // startup apply.
         var config = IniConfigLoader.Load(_tenantDir);
-        _log.Info("Fenvanor Agent 4.0.9 service starting - " + config.EmpName);
+        _log.Info($"Fenvanor Agent {AgentVersion.Current} service starting - " + config.EmpName);
 
         if (!FtpPassword.IsDecryptable(config))
             _log.Warn("Password FTP nao desencripta nesta conta do servico — abra Fenvanor Tray uma vez (ou Service.exe -Diag) para migrar a password, ou regrave em Ligacao.");

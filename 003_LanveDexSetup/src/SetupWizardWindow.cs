@@ -355,9 +355,10 @@ namespace LanveDex.Setup
                     }
 
                     // An empty password is accepted when the existing File.ini in the install
-                    // folder holds one that decrypts on this PC.
+                    // folder holds one that decrypts on this PC; a folder that is not a valid path
+                    // holds none.
                     if (string.IsNullOrEmpty(TxtFtpPass.Password)
-                        && !ExistingFtpPasswordUsable(Path.GetFullPath(TxtInstallDir.Text.Trim())))
+                        && !ExistingFtpPasswordUsable(TxtInstallDir.Text.Trim()))
                     {
                         error = "Indique a password FTP.";
                         return false;

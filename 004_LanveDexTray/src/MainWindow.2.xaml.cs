@@ -89,7 +89,7 @@ public partial class MainWindow : Window
 
         // When no active transfer rows are reported, the current file is shown on its own so the
         // list is not empty mid-transfer.
-        if (LiveActiveList.Items.Count == 0 && st.CurrentFile != "-")
+        if (LiveActiveList.Items.Count == 0 && !string.IsNullOrEmpty(st.CurrentFile))
             LiveActiveList.Items.Add($"{st.CurrentFile}  {st.CurrentFilePct}%");
 
         LivePendingList.Items.Clear();
@@ -1124,7 +1124,8 @@ public partial class MainWindow : Window
 
     private async Task ApplyPendingUpdateAsync()
     {
-        if (_runtime == null || _pendingRelease == null)
+        // Like the other entry points, returns while a sync or other work is running.
+        if (_runtime == null || _pendingRelease == null || _busy)
             return;
 
         BtnApplyUpdate.IsEnabled = false;

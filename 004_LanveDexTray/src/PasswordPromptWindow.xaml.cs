@@ -45,16 +45,18 @@ public partial class PasswordPromptWindow : Window
     }
 
     /// <summary>
-    /// Returns false when the dialog is cancelled, leaving plain as an empty string and nothing
-    /// saved.
+    /// Returns false when the dialog is cancelled or an existing File.ini can't be read, leaving
+    /// plain as an empty string and nothing saved.
     /// </summary>
     public static bool TryPrompt(Window? owner, string tenantDir, out string? plain)
     {
         plain = "";
         TenantConfig? tenant = null;
-        // A missing or unreadable config only loses the prefilled user and the other connection
-        // fields.
+        // A missing config only loses the prefilled user and the other connection fields; an
+        // existing one that fails to load is not rewritten from empty fields.
         try { tenant = IniConfigLoader.Load(tenantDir); } catch { /* ignore */ }
+        if (tenant is null && System.IO.File.Exists(System.IO.Path.Combine(tenantDir, "File.ini")))
+            return false;
 
         var win = new PasswordPromptWindow(tenant?.Username) { Owner = owner };
         if (win.ShowDialog() != true ||

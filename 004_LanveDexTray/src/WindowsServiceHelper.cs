@@ -48,7 +48,7 @@ public static class WindowsServiceHelper
             Verb = "runas",
             UseShellExecute = true
         };
-        var p = Process.Start(psi);
+        using var p = Process.Start(psi);
         // Returns the process id without waiting; 0 means no process handle was returned.
         return p?.Id ?? 0;
     }

@@ -129,7 +129,7 @@ public sealed class SyncEngine
                     continue;
                 }
                 // The dry-run log has been read; removing it here keeps the early exits below from
-                // leaving it behind.
+                // leaving it behind, and the real sync's parse from mixing planned and actual entries.
                 try { File.Delete(log); } catch { }
 
                 // Protection is judged on the dry-run plan. If it blocks, the pair is skipped
@@ -185,9 +185,6 @@ public sealed class SyncEngine
                     continue;
                 }
 
-                // The dry-run log is removed so the real sync writes a fresh log. Otherwise the
-                // parse below would mix planned and actual entries.
-                if (File.Exists(log)) File.Delete(log);
                 live.Phase = "transfer";
                 live.PendingFiles.Clear();
                 live.PendingDetails.Clear();

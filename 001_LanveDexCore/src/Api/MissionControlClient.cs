@@ -142,7 +142,7 @@ public sealed class MissionControlClient : IDisposable
                 // becomes a JsonElement of kind Null.
                 JsonElement? cmdPayload = hasPayload ? payloadEl : null;
                 if (id > 0 && !string.IsNullOrEmpty(type))
-                    commands.Add(new AgentCommand(id, type!, cmdPayload));
+                    commands.Add(new AgentCommand(id, type, cmdPayload));
             }
         }
 
@@ -302,7 +302,7 @@ public sealed class MissionControlClient : IDisposable
                 var sh = item.TryGetProperty("sha256", out var c) ? c.GetString() : null;
                 // Artifacts need both a filename and a URL; the hash may be null.
                 if (!string.IsNullOrWhiteSpace(fn) && !string.IsNullOrWhiteSpace(ul))
-                    artifacts.Add(new AgentReleaseArtifact(fn!, ul!, sh));
+                    artifacts.Add(new AgentReleaseArtifact(fn, ul, sh));
             }
         }
 

@@ -11,7 +11,7 @@ public static class FenvanorShortcuts
     public static void CreateDesktopShortcut(string tenantDir, string? label = null)
     {
         var dir = Path.GetFullPath(tenantDir);
-        var exe = Path.Combine(dir, "LanveDex.Tray.exe");
+        var exe = FenvanorPaths.TrayExePath(dir);
         if (!File.Exists(exe))
             return;
 
@@ -28,7 +28,7 @@ public static class FenvanorShortcuts
     public static void CreateStartupShortcut(string tenantDir)
     {
         var dir = Path.GetFullPath(tenantDir);
-        var exe = Path.Combine(dir, "LanveDex.Tray.exe");
+        var exe = FenvanorPaths.TrayExePath(dir);
         if (!File.Exists(exe))
             return;
 

@@ -30,7 +30,7 @@ public static class IniConfigLoader
             ApiKey = Get(fields, "API_Key"),
             FtpPort = int.TryParse(Get(fields, "PortNumber") ?? Get(fields, "Port"), out var port) ? port : 21,
             SyncAt = Get(fields, "SyncAt"),
-            HeartbeatHours = int.TryParse(Get(fields, "HeartbeatHours"), out var hb) ? hb : 1,
+            HeartbeatHours = int.TryParse(Get(fields, "HeartbeatHours"), out var hb) ? hb : AgentScheduleSettings.DefaultHeartbeatHours,
             Pairs = pairs,
             Protection = SyncProtectionSettings.Parse(fields)
         };

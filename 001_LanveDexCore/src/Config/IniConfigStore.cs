@@ -111,7 +111,7 @@ public static class IniConfigStore
     public static void SaveFolderPairs(string tenantDir, IReadOnlyList<FolderPair> pairs)
     {
         var path = Path.Combine(tenantDir, "folders.ini");
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         // Rewrites folders.ini from scratch with keys numbered from 1; an empty list writes an
         // empty file, which the loader then reads as zero pairs.
         for (var i = 0; i < pairs.Count; i++)

@@ -58,7 +58,7 @@ public static class OffsiteConfigStore
 
     public static void Save(string tenantDir, OffsiteSettings s, string? newPasswordPlain)
     {
-        var path = System.IO.Path.Combine(tenantDir, "offsite.ini");
+        var path = Path.Combine(tenantDir, "offsite.ini");
         // Without a new password the existing protected value is written back unchanged.
         var protectedPwd = s.PasswordProtected;
         if (!string.IsNullOrWhiteSpace(newPasswordPlain))

@@ -15,9 +15,9 @@ public sealed class SiteBootstrapOptions
     public required string RemotePath { get; init; }
     public int FtpPort { get; init; } = 21;
     /// <summary>Intervalo entre verificações (1–24).</summary>
-    public int HeartbeatHours { get; init; } = 1;
+    public int HeartbeatHours { get; init; } = AgentScheduleSettings.DefaultHeartbeatHours;
     /// <summary>Hora HH:mm para sync pesado 1×/dia.</summary>
-    public string SyncAt { get; init; } = "23:59";
+    public string SyncAt { get; init; } = AgentScheduleSettings.DefaultSyncAt;
 }
 
 /// <summary>Cria ou actualiza o diretório do tenant (File.ini + folders.ini + Logs).</summary>
@@ -28,8 +28,8 @@ public static class SiteBootstrap
         // Creates the tenant folder plus Logs and the rclone log folder before writing any ini
         // files.
         Directory.CreateDirectory(o.TenantDir);
-        Directory.CreateDirectory(Path.Combine(o.TenantDir, "Logs"));
-        System.IO.Directory.CreateDirectory(FenvanorPaths.RcloneLogsDir(o.TenantDir));
+        Directory.CreateDirectory(FenvanorPaths.LogsDir(o.TenantDir));
+        Directory.CreateDirectory(FenvanorPaths.RcloneLogsDir(o.TenantDir));
 
         var local = o.LocalPath.TrimEnd('\\') + "\\";
         // A blank remote path falls back to "/Backups/", the same default the loader uses.

@@ -15,7 +15,7 @@ public sealed class TenantConfig
     public string? PasswordProtected { get; init; }
     public string? ApiKey { get; init; }
     public int FtpPort { get; init; } = 21;
-    public int HeartbeatHours { get; init; } = 1;
+    public int HeartbeatHours { get; init; } = AgentScheduleSettings.DefaultHeartbeatHours;
     public string? SyncAt { get; init; }
     public SyncProtectionSettings Protection { get; init; } = new();
 }

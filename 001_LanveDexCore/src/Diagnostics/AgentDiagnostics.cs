@@ -37,7 +37,7 @@ public static class AgentDiagnostics
         rows.Add(new DiagnosticRow(passOk ? "OK" : "FAIL", "FTP password", passHow));
 
         rows.Add(new DiagnosticRow(string.IsNullOrWhiteSpace(config.Username) ? "FAIL" : "OK", "FTP username",
-            string.IsNullOrWhiteSpace(config.Username) ? "Username em falta em File.ini" : config.Username!));
+            string.IsNullOrWhiteSpace(config.Username) ? "Username em falta em File.ini" : config.Username));
 
         // An empty NasIp is passed on as "", which the probe reports as missing instead of
         // throwing.
@@ -173,7 +173,7 @@ public static class AgentDiagRunner
     {
         try
         {
-            var logs = Path.Combine(tenantDir, "Logs");
+            var logs = FenvanorPaths.LogsDir(tenantDir);
             Directory.CreateDirectory(logs);
             var path = Path.Combine(logs, "LanveDex-diag-console.txt");
             // Written without a BOM.

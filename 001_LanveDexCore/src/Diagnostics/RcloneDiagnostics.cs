@@ -12,8 +12,7 @@ public static class RcloneDiagnostics
         // A nonzero exit still counts as Ok whenever rclone printed a line, so Ok means "rclone
         // answered" rather than "exit 0".
         var (code, stdout, stderr) = await rclone.RunCliAsync(["version"]);
-        var text = stdout;
-        var firstLine = text.Split('\n').FirstOrDefault()?.Trim();
+        var firstLine = stdout.Split('\n').FirstOrDefault()?.Trim();
         if (string.IsNullOrEmpty(firstLine))
             firstLine = stderr.Trim();
         var ok = code == 0 || !string.IsNullOrEmpty(firstLine);

@@ -91,8 +91,8 @@ public static class EaseusScanner
                     continue;
 
                 var name = string.Equals(candidate, localRoot, StringComparison.OrdinalIgnoreCase)
-                    ? System.IO.Path.GetFileName(localRoot.TrimEnd('\\'))
-                    : System.IO.Path.GetFileName(candidate);
+                    ? Path.GetFileName(localRoot.TrimEnd('\\'))
+                    : Path.GetFileName(candidate);
 
                 // Wall-clock age is kept for display, while the status thresholds use business
                 // hours only.

@@ -25,7 +25,7 @@ public static class AgentCommandHandler
         if (commands.Count == 0)
             return;
 
-        var employee = config.EmpName ?? "unknown";
+        var server = config.EmpName ?? "unknown";
         using var api = new MissionControlClient(MissionControlClient.ResolveApiBase(), config.ApiKey);
 
         foreach (var cmd in commands)
@@ -44,7 +44,7 @@ public static class AgentCommandHandler
                         var payload = cmd.Payload ?? throw new InvalidOperationException("payload em falta");
                         var compareResult = await new OffsiteCompareEngine(config, log, rclone).CompareAsync(payload, ct);
                         success = compareResult.TryGetValue("ok", out var ok) && ok is bool b && b;
-                        await api.PostInventoryUpdateAsync(employee, compareResult, ct);
+                        await api.PostInventoryUpdateAsync(server, compareResult, ct);
                         result = compareResult;
                         break;
                     }
@@ -58,7 +58,7 @@ public static class AgentCommandHandler
                             ["rescan"] = true,
                             ["checked_at"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                         };
-                        await api.PostInventoryUpdateAsync(employee, new Dictionary<string, object?>
+                        await api.PostInventoryUpdateAsync(server, new Dictionary<string, object?>
                         {
                             ["nas_inventory"] = inventory,
                             ["health"] = health
@@ -86,7 +86,7 @@ public static class AgentCommandHandler
                 log.Error($"Command {cmd.Type} failed: {ex.Message}");
             }
 
-            await api.PostCommandResultAsync(employee, cmd.Id, success, result, ct);
+            await api.PostCommandResultAsync(server, cmd.Id, success, result, ct);
         }
     }
 

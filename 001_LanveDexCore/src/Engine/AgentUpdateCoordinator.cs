@@ -37,7 +37,7 @@ public static class AgentUpdateCoordinator
         IReadOnlyList<AgentReleaseArtifact> artifacts = rel.Artifacts.Count > 0
             ? rel.Artifacts
             : !string.IsNullOrWhiteSpace(rel.Url) && !string.IsNullOrWhiteSpace(rel.Filename)
-                ? new[] { new AgentReleaseArtifact(rel.Filename!, rel.Url!, rel.Sha256) }
+                ? new[] { new AgentReleaseArtifact(rel.Filename, rel.Url, rel.Sha256) }
                 : Array.Empty<AgentReleaseArtifact>();
 
         if (serviceOnly)
@@ -96,7 +96,7 @@ public static class AgentUpdateCoordinator
     {
         try
         {
-            Directory.CreateDirectory(Path.Combine(tenantDir, "Logs"));
+            Directory.CreateDirectory(FenvanorPaths.LogsDir(tenantDir));
             File.WriteAllText(CheckMarkerPath(tenantDir), DateTime.UtcNow.ToString("O"));
         }
         catch { }

@@ -13,9 +13,8 @@ public sealed class FileAgentLogger
 
     public FileAgentLogger(string tenantDir)
     {
-        var logsDir = System.IO.Path.Combine(tenantDir, "Logs");
-        Directory.CreateDirectory(logsDir);
-        _logPath = System.IO.Path.Combine(logsDir, "LanveDex.log");
+        Directory.CreateDirectory(FenvanorPaths.LogsDir(tenantDir));
+        _logPath = FenvanorPaths.AgentLog(tenantDir);
     }
 
     public void Info(string message) => Write("INFO", message);

@@ -34,9 +34,9 @@ public sealed class OffsiteCompareEngine
         string? offRoot = payload.TryGetProperty("path", out var pProp) ? pProp.GetString()?.Trim().Trim('/') : "";
         string? host = payload.TryGetProperty("host", out var hProp) ? hProp.GetString() : "";
         string? user = payload.TryGetProperty("user", out var uProp) ? uProp.GetString() : "";
-        string? pass = payload.TryGetProperty("password", out var wProp) ? wProp.GetString() : "";
+        string? pass = payload.TryGetProperty("password", out var passProp) ? passProp.GetString() : "";
         // The port falls back to 22 when absent or not an int32.
-        int port = payload.TryGetProperty("port", out var xProp) && xProp.TryGetInt32(out var portInt) ? portInt : 22;
+        int port = payload.TryGetProperty("port", out var portProp) && portProp.TryGetInt32(out var portInt) ? portInt : 22;
         string? proto = payload.TryGetProperty("protocol", out var prProp) ? prProp.GetString()?.ToLowerInvariant() : "sftp";
 
         if (string.IsNullOrWhiteSpace(onRoot) || string.IsNullOrWhiteSpace(offRoot))
@@ -79,12 +79,12 @@ public sealed class OffsiteCompareEngine
         }
         else if (payload.TryGetProperty("offsite_files", out var filesProp) && filesProp.ValueKind == JsonValueKind.Object)
         {
-             // Tunnel Mode
-             offsiteFiltered = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
-             foreach (var prop in filesProp.EnumerateObject())
-                 offsiteFiltered[prop.Name] = prop.Value.TryGetInt64(out var l) ? l : 0L;
-             offsiteBytes = offsiteFiltered.Values.Sum();
-             offsiteFileCount = offsiteFiltered.Count;
+            // Tunnel Mode
+            offsiteFiltered = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+            foreach (var prop in filesProp.EnumerateObject())
+                offsiteFiltered[prop.Name] = prop.Value.TryGetInt64(out var l) ? l : 0L;
+            offsiteBytes = offsiteFiltered.Values.Sum();
+            offsiteFileCount = offsiteFiltered.Count;
         }
         else return Error("Credenciais offsite ou offsite_files em falta no comando");
 
@@ -93,7 +93,7 @@ public sealed class OffsiteCompareEngine
         // offsite_files and offsite_bytes in the result come from the offsite map, whereas the
         // onsite figures are recomputed from the filtered map.
         var diff = CompareMaps(onFiltered, offsiteFiltered);
-        
+
         return new Dictionary<string, object?>
         {
             ["ok"] = true,
@@ -118,7 +118,7 @@ public sealed class OffsiteCompareEngine
             ["path"] = offRoot,
             ["mode"] = "roots_recursive"
         };
-   }
+    }
 
     /// <summary>
     /// Recreates FENVANOR_OFFSITE with the given credentials each call; deleting first keeps
@@ -127,7 +127,7 @@ public sealed class OffsiteCompareEngine
     private async Task ConfigureOffsiteRemote(string host, string user, string pass, int port, string proto, CancellationToken ct)
     {
         var obscureRes = await _rclone.RunCliAsync(["obscure", pass], ct);
-        var obsPass = obscureRes.Item2.Trim();
+        var obsPass = obscureRes.Stdout.Trim();
         await _rclone.RunCliAsync(["config", "delete", "FENVANOR_OFFSITE"], ct);
         await _rclone.RunCliAsync(["config", "create", "FENVANOR_OFFSITE", proto, $"host={host}", $"user={user}", $"pass={obsPass}", $"port={port}", "--non-interactive"], ct);
     }

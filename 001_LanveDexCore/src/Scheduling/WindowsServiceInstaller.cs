@@ -55,7 +55,7 @@ public static class WindowsServiceInstaller
         // sc.exe needs the space after "binPath=", "start=" and "DisplayName=", and the quoted
         // path keeps paths with spaces intact.
         RunSc($"create {ServiceName} binPath= {bin} start= auto DisplayName= \"{name}\"");
-        RunSc(@"description LanveDex ""Fenvanor Backups - heartbeat e sync (BRITENO)""");
+        RunSc($@"description {ServiceName} ""Fenvanor Backups - heartbeat e sync (BRITENO)""");
         RunSc($"start {ServiceName}");
     }
 

@@ -7,11 +7,8 @@ namespace LanveDex.Core.Scheduling;
 /// </summary>
 public static class WindowsServiceStatus
 {
-    /// <summary>
-    /// Must match WindowsServiceInstaller.ServiceName, or the status will always read as not
-    /// installed.
-    /// </summary>
-    public const string ServiceName = "LanveDex";
+    /// <summary>The service WindowsServiceInstaller installs.</summary>
+    public const string ServiceName = WindowsServiceInstaller.ServiceName;
 
     /// <summary>
     /// Short form used where the service name is already shown.

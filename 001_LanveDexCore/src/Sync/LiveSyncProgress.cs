@@ -62,7 +62,7 @@ public sealed class ThrottledMissionControlProgressSink : ISyncProgressSink
         _lastSent = DateTime.UtcNow;
         if (string.IsNullOrWhiteSpace(config.ApiKey))
             return;
-        using var mc = new MissionControlClient(MissionControlClient.ResolveApiBase(), config.ApiKey!);
+        using var mc = new MissionControlClient(MissionControlClient.ResolveApiBase(), config.ApiKey);
         await mc.PostSyncProgressAsync(config.EmpName ?? "unknown", state, ct).ConfigureAwait(false);
     }
 
@@ -70,7 +70,7 @@ public sealed class ThrottledMissionControlProgressSink : ISyncProgressSink
     {
         if (string.IsNullOrWhiteSpace(config.ApiKey))
             return;
-        using var mc = new MissionControlClient(MissionControlClient.ResolveApiBase(), config.ApiKey!);
+        using var mc = new MissionControlClient(MissionControlClient.ResolveApiBase(), config.ApiKey);
         await mc.PostSyncProgressIdleAsync(config.EmpName ?? "unknown", ct).ConfigureAwait(false);
     }
 }

@@ -3,11 +3,12 @@ using Microsoft.Extensions.Hosting;
 using LanveDex.Core.Config;
 using LanveDex.Core.Engine;
 using LanveDex.Core.Diagnostics;
+using LanveDex.Core.Scheduling;
 using LanveDex.Service;
 
 // Resolved before the host exists so the command-line modes and the service share the same tenant
 // directory.
-var tenantDir = LanveDex.Core.Config.IniConfigLoader.ResolveTenantDir();
+var tenantDir = IniConfigLoader.ResolveTenantDir();
 
 if (args.Length > 0)
 {
@@ -17,12 +18,12 @@ if (args.Length > 0)
     {
         // One-off modes exit with the runner's result and never start the host; an unknown mode
         // falls through to service startup.
-        Environment.Exit(await LanveDex.Core.Engine.AgentCliRunner.RunAsync(mode, tenantDir));
+        Environment.Exit(await AgentCliRunner.RunAsync(mode, tenantDir));
     }
 
     if (mode is "diag" or "diagnostics")
     {
-        Environment.Exit(await LanveDex.Core.Diagnostics.AgentDiagRunner.RunAsync(tenantDir));
+        Environment.Exit(await AgentDiagRunner.RunAsync(tenantDir));
     }
 }
 
@@ -30,7 +31,7 @@ var builder = Host.CreateApplicationBuilder(args);
 
 builder.Services.AddWindowsService(o =>
 {
-    o.ServiceName = "LanveDex";
+    o.ServiceName = WindowsServiceInstaller.ServiceName;
 });
 
 builder.Services.AddSingleton<TenantConfig>(_ => IniConfigLoader.Load(tenantDir));

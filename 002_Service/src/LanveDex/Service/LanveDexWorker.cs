@@ -97,8 +97,7 @@ public sealed class LanveDexWorker : BackgroundService
 
     private static bool ShouldRunDailySync(DateTime now, AgentScheduleSettings schedule)
     {
-        var t = schedule.SyncTime;
-        return now.TimeOfDay >= t;
+        return now.TimeOfDay >= schedule.SyncTime;
     }
 
     private void TryLoadDailyMarker()

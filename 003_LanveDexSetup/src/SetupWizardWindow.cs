@@ -1,5 +1,6 @@
 namespace LanveDex.Setup
 {
+    using LanveDex.Core;
     using LanveDex.Core.Api;
     using LanveDex.Core.Branding;
     using LanveDex.Core.Config;
@@ -584,7 +585,7 @@ namespace LanveDex.Setup
                 var (ok, msg) = await NasConnectivity.TestAsync(cfg, runner);
 
                 TxtDone.Text = ok
-                    ? $"Servico instalado e a correr.\n{msg}\n\nLogs: {Path.Combine(dir, "Logs")}\n\n" +
+                    ? $"Servico instalado e a correr.\n{msg}\n\nLogs: {FenvanorPaths.LogsDir(dir)}\n\n" +
                       "Use o atalho «Fenvanor Backups» no Ambiente de Trabalho para abrir o painel (bandeja junto ao relogio)."
                     : "Servico instalado, mas teste NAS falhou:\n" + msg + "\n\nCorrija em LanveDex.Tray.exe (Ligacao).";
 
@@ -612,7 +613,7 @@ namespace LanveDex.Setup
             if (ChkLaunchTray.IsChecked == true)
             {
                 var dir = Path.GetFullPath(TxtInstallDir.Text.Trim());
-                var tray = Path.Combine(dir, "LanveDex.Tray.exe");
+                var tray = FenvanorPaths.TrayExePath(dir);
                 if (File.Exists(tray))
                 {
                     // The folder is registered before the tray starts, and only if the tray

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Forms;
+using LanveDex.Core;
 using LanveDex.Core.Branding;
 using LanveDex.Core.Config;
 using LanveDex.Core.Diagnostics;
@@ -152,7 +153,7 @@ public partial class App : System.Windows.Application
             Line("File.ini: OK");
             Line($"Tray exe: {Environment.ProcessPath}");
 
-            var exeInTenant = Path.Combine(dir, "LanveDex.Tray.exe");
+            var exeInTenant = FenvanorPaths.TrayExePath(dir);
             Line($"Tray in tenant: {(File.Exists(exeInTenant) ? "OK" : "MISSING")}");
             if (File.Exists(exeInTenant))
                 Line($"Tray size: {new FileInfo(exeInTenant).Length}");

@@ -13,6 +13,7 @@ using LanveDex.Core.Connectivity;
 using LanveDex.Core.Engine;
 using LanveDex.Core.Offsite;
 using LanveDex.Core.Pairs;
+using LanveDex.Core.Rclone;
 using LanveDex.Core.Scheduling;
 using LanveDex.Core.Security;
 using LanveDex.Core.Sync;
@@ -536,7 +537,7 @@ public partial class MainWindow : Window
             {
                 try
                 {
-                    using var mc = new MissionControlClient(MissionControlClient.ResolveApiBase(), cfg.ApiKey!);
+                    using var mc = new MissionControlClient(MissionControlClient.ResolveApiBase(), cfg.ApiKey);
                     var c = await mc.PingAsync();
                     // Verify runs only after a successful ping, so a down service reports one
                     // failure instead of two.
@@ -714,7 +715,7 @@ public partial class MainWindow : Window
         {
             TxtToolStatus.Text = "A instalar rclone...";
             await NasConnectivity.EnsureRcloneAsync(_runtime.TenantDir, _runtime.Log);
-            TxtToolStatus.Text = Core.Rclone.RcloneInstaller.IsReady(_runtime.TenantDir) ? "rclone OK." : "Falha rclone.";
+            TxtToolStatus.Text = RcloneInstaller.IsReady(_runtime.TenantDir) ? "rclone OK." : "Falha rclone.";
         }
         catch (Exception ex)
         {
@@ -962,7 +963,7 @@ public partial class MainWindow : Window
     private void OnOpenLogsClick(object sender, RoutedEventArgs e)
     {
         if (_runtime == null) return;
-        var logs = Path.Combine(_runtime.TenantDir, "Logs");
+        var logs = FenvanorPaths.LogsDir(_runtime.TenantDir);
         // The folder is created first so opening it never fails for a fresh tenant.
         Directory.CreateDirectory(logs);
         Process.Start(new ProcessStartInfo { FileName = logs, UseShellExecute = true });
@@ -985,8 +986,7 @@ public partial class MainWindow : Window
             ? "Com o serviço a correr: " + agendaText + "."
             : "Defina horários abaixo (File.ini).";
 
-        var conflict = ScheduleConflictDetector.TaskSchedulerStatusLine();
-        TxtConnTasks.Text = conflict;
+        TxtConnTasks.Text = ScheduleConflictDetector.TaskSchedulerStatusLine();
         // Amber when scheduled tasks are active, grey otherwise.
         TxtConnTasks.Foreground = ScheduleConflictDetector.HasActiveScheduledTasks()
             ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(252, 211, 77))
@@ -1040,7 +1040,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                using var mc = new MissionControlClient(MissionControlClient.ResolveApiBase(), cfg.ApiKey!);
+                using var mc = new MissionControlClient(MissionControlClient.ResolveApiBase(), cfg.ApiKey);
                 cloud = await mc.PingAsync();
                 if (cloud) cloud = await mc.VerifyAsync();
             }
@@ -1229,7 +1229,7 @@ public partial class MainWindow : Window
             // Falls back to the stored encrypted offsite password when the box is empty; decrypt
             // failure sends an empty one.
             if (string.IsNullOrEmpty(pass) && !string.IsNullOrWhiteSpace(offsite.PasswordProtected))
-                pass = FtpPassword.TryGetPlain(new TenantConfig { TenantDir = _runtime.TenantDir, PasswordProtected = offsite.PasswordProtected }).Item1 ?? "";
+                pass = FtpPassword.TryGetPlain(new TenantConfig { TenantDir = _runtime.TenantDir, PasswordProtected = offsite.PasswordProtected }).Plain ?? "";
 
             var proto = OffProto.Text.Trim().ToLowerInvariant();
             // An unparsable port defaults to 873 for rsync and 22 for any other protocol.
@@ -1258,7 +1258,7 @@ public partial class MainWindow : Window
             // client name.
             if (!string.IsNullOrWhiteSpace(cfg.ApiKey))
             {
-                using var mc = new MissionControlClient(MissionControlClient.ResolveApiBase(), cfg.ApiKey!);
+                using var mc = new MissionControlClient(MissionControlClient.ResolveApiBase(), cfg.ApiKey);
                 await mc.PostInventoryUpdateAsync(cfg.EmpName ?? "unknown", report);
             }
         }
@@ -1311,7 +1311,7 @@ public partial class MainWindow : Window
         // Prefers the service executable in the tenant folder, else the one next to this app.
         var exe = Path.Combine(_runtime.TenantDir, "LanveDex.Service.exe");
         if (!File.Exists(exe))
-            exe = Path.Combine(AppContext.BaseDirectory, "LanveDex.Service.exe");
+            exe = FenvanorPaths.ServiceExePath();
 
         var dlg = new ScheduleInstallWindow(exe, _runtime.TenantDir) { Owner = this };
         if (dlg.ShowDialog() == true)

@@ -8,7 +8,7 @@ namespace LanveDex.Tray;
 
 public static class WindowsServiceHelper
 {
-    public const string ServiceName = "LanveDex";
+    public const string ServiceName = WindowsServiceInstaller.ServiceName;
 
     public static string DescribeStatus() => WindowsServiceStatus.Describe();
 

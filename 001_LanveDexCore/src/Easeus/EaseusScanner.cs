@@ -97,23 +97,23 @@ public static class EaseusScanner
                 // Wall-clock age is kept for display, while the status thresholds use business
                 // hours only.
                 var ageHours = (DateTime.Now - newest.LastWriteTime).TotalHours;
-                var bage = BusinessHours.HoursSince(newest.LastWriteTime, DateTime.Now);
+                var businessAge = BusinessHours.HoursSince(newest.LastWriteTime, DateTime.Now);
                 var status = "ok";
                 var detail = "Imagem recente";
                 var statusRaw = "OK";
                 // Error is tested first so it wins over stale. With the defaults, 40 business
                 // hours gives stale and 80 gives error.
-                if (bage >= errorHours)
+                if (businessAge >= errorHours)
                 {
                     status = "error";
                     statusRaw = "Desatualizado";
-                    detail = $"Ultima imagem ha {bage:F0}h uteis";
+                    detail = $"Ultima imagem ha {businessAge:F0}h uteis";
                 }
-                else if (bage >= staleHours)
+                else if (businessAge >= staleHours)
                 {
                     status = "stale";
                     statusRaw = "Atrasado";
-                    detail = $"Ultima imagem ha {bage:F0}h uteis (fim-de-semana nao conta)";
+                    detail = $"Ultima imagem ha {businessAge:F0}h uteis (fim-de-semana nao conta)";
                 }
 
                 jobs.Add(new EaseusJob
@@ -125,7 +125,7 @@ public static class EaseusScanner
                     Detail = detail,
                     Source = "image",
                     AgeHours = Math.Round(ageHours, 1),
-                    AgeBusinessHours = Math.Round(bage, 1),
+                    AgeBusinessHours = Math.Round(businessAge, 1),
                     SizeBytes = newest.Length,
                     LastAt = newest.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss"),
                     LastImage = newest.Name,

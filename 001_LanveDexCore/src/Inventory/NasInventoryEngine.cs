@@ -41,25 +41,25 @@ public static class NasInventoryEngine
 
             if (Directory.Exists(local))
             {
-                long lb = 0;
-                int lc = 0;
+                long localBytes = 0;
+                int localCount = 0;
                 foreach (var file in Directory.EnumerateFiles(local, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
                 {
-                    lc++;
-                    try { lb += new FileInfo(file).Length; } catch { /* ignore */ }
+                    localCount++;
+                    try { localBytes += new FileInfo(file).Length; } catch { /* ignore */ }
                 }
-                info["local_file_count"] = lc;
-                info["local_bytes"] = lb;
+                info["local_file_count"] = localCount;
+                info["local_bytes"] = localBytes;
             }
 
-            var (sc, sojson, serr) = await rclone.RunCliAsync(new[] { "size", remotePath, "--json" }, ct);
-            if (sc != 0)
-                log.Warn($"NAS size falhou ({remoteRel}): {serr.Trim()}");
-            if (sc == 0 && !string.IsNullOrWhiteSpace(sojson))
+            var (sizeCode, sizeJson, sizeErr) = await rclone.RunCliAsync(new[] { "size", remotePath, "--json" }, ct);
+            if (sizeCode != 0)
+                log.Warn($"NAS size falhou ({remoteRel}): {sizeErr.Trim()}");
+            if (sizeCode == 0 && !string.IsNullOrWhiteSpace(sizeJson))
             {
                 try
                 {
-                    using var doc = JsonDocument.Parse(sojson);
+                    using var doc = JsonDocument.Parse(sizeJson);
                     var root = doc.RootElement;
                     info["remote_bytes"] = root.TryGetProperty("bytes", out var by) ? by.GetInt64() : 0L;
                     info["remote_file_count"] = root.TryGetProperty("count", out var c) ? c.GetInt32() : 0;
@@ -71,14 +71,14 @@ public static class NasInventoryEngine
             }
 
             var files = (List<object>)info["files"]!;
-            var (lsc, lojson, lserr) = await rclone.RunCliAsync(new[] { "lsjson", remotePath, "--files-only", "--max-depth", "5" }, ct);
-            if (lsc != 0)
-                log.Warn($"NAS lsjson falhou ({remoteRel}): {lserr.Trim()}");
-            if (lsc == 0 && !string.IsNullOrWhiteSpace(lojson) && lojson.Trim() != "[]")
+            var (listCode, listJson, listErr) = await rclone.RunCliAsync(new[] { "lsjson", remotePath, "--files-only", "--max-depth", "5" }, ct);
+            if (listCode != 0)
+                log.Warn($"NAS lsjson falhou ({remoteRel}): {listErr.Trim()}");
+            if (listCode == 0 && !string.IsNullOrWhiteSpace(listJson) && listJson.Trim() != "[]")
             {
                 try
                 {
-                    using var doc = JsonDocument.Parse(lojson);
+                    using var doc = JsonDocument.Parse(listJson);
                     int idx = 0;
                     foreach (var el in doc.RootElement.EnumerateArray())
                     {

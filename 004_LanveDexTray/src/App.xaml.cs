@@ -7,7 +7,6 @@ using LanveDex.Core;
 using LanveDex.Core.Branding;
 using LanveDex.Core.Config;
 using LanveDex.Core.Diagnostics;
-using TrayMenu = System.Windows.Forms.ContextMenuStrip;
 
 namespace LanveDex.Tray;
 
@@ -92,7 +91,7 @@ public partial class App : System.Windows.Application
             };
             _tray.DoubleClick += (_, _) => ShowMain();
 
-            var menu = new TrayMenu();
+            var menu = new ContextMenuStrip();
             menu.Items.Add("Abrir Fenvanor Backups", null, (_, _) => ShowMain());
             menu.Items.Add("Sair", null, (_, _) => ExitApp());
             _tray.ContextMenuStrip = menu;
@@ -118,7 +117,7 @@ public partial class App : System.Windows.Application
         if (app.Resources.Contains("FenvanorCanvasBrush"))
             return;
 
-        var theme = new System.Windows.ResourceDictionary
+        var theme = new ResourceDictionary
         {
             Source = new Uri("/LanveDex.Tray;component/FenvanorTheme.xaml", UriKind.Relative)
         };

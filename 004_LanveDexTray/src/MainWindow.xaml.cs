@@ -532,7 +532,7 @@ public partial class MainWindow : Window
             }
             TxtToolStatus.Text = "A testar NAS e Mission Control...";
             var (nasOk, nasMsg) = await TestNasInternalAsync();
-            var cloudOk = "Cloud: API key em falta.";
+            var cloudStatus = "Cloud: API key em falta.";
             if (!string.IsNullOrWhiteSpace(cfg.ApiKey))
             {
                 try
@@ -542,15 +542,15 @@ public partial class MainWindow : Window
                     // Verify runs only after a successful ping, so a down service reports one
                     // failure instead of two.
                     if (c) c = await mc.VerifyAsync();
-                    cloudOk = c ? "Cloud: OK" : "Cloud: falhou";
+                    cloudStatus = c ? "Cloud: OK" : "Cloud: falhou";
                 }
                 catch (Exception ex)
                 {
-                    cloudOk = "Cloud: " + ex.Message;
+                    cloudStatus = "Cloud: " + ex.Message;
                 }
             }
 
-            TxtToolStatus.Text = (nasOk ? "NAS: OK" : "NAS: " + nasMsg) + " | " + cloudOk;
+            TxtToolStatus.Text = (nasOk ? "NAS: OK" : "NAS: " + nasMsg) + " | " + cloudStatus;
         }
         catch (Exception ex)
         {
